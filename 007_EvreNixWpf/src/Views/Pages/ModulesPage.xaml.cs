@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+using EvreNix.Wpf.ViewModels;
+
+namespace EvreNix.Wpf.Views.Pages;
+
+public partial class ModulesPage : Page
+{
+    /// <summary>
+    /// The page binds directly to the shared main view model.
+    /// </summary>
+    public ModulesPage(MainViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+    }
+}
