@@ -1,0 +1,3 @@
+namespace EvreNix.Core.Models;
+
+public enum RuntimeMode { Live, Isolated }
