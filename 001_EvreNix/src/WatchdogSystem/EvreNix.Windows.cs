@@ -7,10 +7,8 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 using System.Diagnostics;
-using EvreNix.Core;
 using WatchdogSystem;
 using System.Text.Json.Serialization;
-using System.Net.Http.Json;
 using System.IO.Pipes;
 using System.Security.Principal;
 

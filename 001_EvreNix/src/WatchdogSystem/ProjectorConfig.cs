@@ -5,7 +5,6 @@ using System.IO.Ports;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using EvreNix.Core.Diagnostics;
 
 public class ProjectorConfig
 {

@@ -82,11 +82,12 @@ public sealed class TalrafenWorkspace
             Directory.CreateDirectory(PathFor("logs", m.DirectoryName));
         }
     }
-    public void Check(string path)
+    public void Check(string path) => Check(path, _protectedDirectory);
+    public static void Check(string path, string? protectedDirectory)
     {
         var full = Path.GetFullPath(path);
         // Blocks both the protected folder and any of its parents or children.
-        if (_protectedDirectory != null && (Within(full, _protectedDirectory) || Within(_protectedDirectory, full))) throw new InvalidOperationException("原 EvreNix 源目录及其父目录不能用作安装目标。");
+        if (protectedDirectory != null && (Within(full, protectedDirectory) || Within(protectedDirectory, full))) throw new InvalidOperationException("原 EvreNix 源目录及其父目录不能用作安装目标。");
         if (File.Exists(full) && File.GetAttributes(full).HasFlag(FileAttributes.ReparsePoint)) throw new IOException("目标文件不能是链接。");
         // Walks every existing ancestor, so a link anywhere up the chain is refused.
         for (var item = new DirectoryInfo(full); item != null; item = item.Parent)
