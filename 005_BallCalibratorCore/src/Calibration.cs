@@ -71,7 +71,9 @@ public static class Calibration
         double Cost(double[] r) => r.Sum(v => v * v);
 
         var x = (double[])x0.Clone();
-        var r = Residuals(x)!;
+        var r = Residuals(x);
+        // 起点就有已标注的球不朝向屏幕时没有可比较的残差，原样返回
+        if (r is null) return new SolveResult(start, before, before, 0, "有已标注的击球在当前参数下不朝向屏幕，无法求解");
         double cost = Cost(r);
         double damping = 1e-3;
         int iterations = 0;

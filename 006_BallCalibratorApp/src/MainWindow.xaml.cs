@@ -113,7 +113,7 @@ public partial class MainWindow : Window
 
     private void BuildParamRows()
     {
-        var solvable = new HashSet<GeometryParam> { GeometryParam.HeightM, GeometryParam.XScreenM, GeometryParam.YScreenM };
+        var solvable = new HashSet<GeometryParam> { GeometryParam.Height, GeometryParam.XScreen, GeometryParam.YScreen };
         foreach (var info in GeometryParams.All)
         {
             var rowGrid = new Grid { Margin = new Thickness(0, 2, 0, 2) };
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
         StatusText.Text = status.ToString();
 
         var warnings = new List<string>();
-        if (!_demo && _linkState == TrackerLinkState.PipeBusy)
+        if (!_demo && _linkState == TrackerLinkState.Busy)
             warnings.Add("BallTracker 管道被占用：请先关闭 CyviVel（Unity），本程序会自动连接。");
         if (_session.PendingRestart)
             warnings.Add(_session.Store is ManagedConfigStore
@@ -671,7 +671,7 @@ public partial class MainWindow : Window
         var (trigger, click) = _demoTracker.Shoot(_session.Running);
         var shot = _session.AddTrigger(trigger, DateTime.UtcNow);
         // The demo shot is labelled at once with the simulated true impact.
-        _session.SetObserved(shot, click.px, click.py);
+        _session.SetObserved(shot, click.X, click.Y);
     }
 
     private void ShowToast(string text)
