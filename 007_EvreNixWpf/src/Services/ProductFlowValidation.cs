@@ -30,7 +30,7 @@ internal static class ProductFlowValidation
             // Both channel URLs return the same catalog, so the channel setting does not change
             // what is offered. Any other URL is looked up among the packages, and unknown ones get
             // 404.
-            if (request.RequestUri!.AbsoluteUri is "https://updates.example/product/catalogs/v2/stable.json" or "https://updates.example/product/catalogs/v2/beta.json")
+            if (request.RequestUri!.AbsoluteUri is ProductCatalogService.StableAddress or ProductCatalogService.BetaAddress)
                 return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(JsonSerializer.Serialize(catalog)) });
             return Task.FromResult(!packages.TryGetValue(request.RequestUri.AbsoluteUri, out var bytes) ? new HttpResponseMessage(HttpStatusCode.NotFound) : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) });
         }

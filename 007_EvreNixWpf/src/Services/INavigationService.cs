@@ -1,0 +1,9 @@
+using System.Windows.Controls;
+
+namespace EvreNix.Wpf.Services;
+
+public interface INavigationService
+{
+    void Attach(Frame frame);
+    void Navigate(string pageKey);
+}

@@ -1,0 +1,107 @@
+using EvreNix.Core.Activation;
+using EvreNix.Core.Workspace;
+using EvreNix.Tests.Core;
+using EvreNix.Updates;
+using EvreNix.Wpf.Services;
+using Xunit;
+
+namespace EvreNix.Tests.Wpf;
+
+/// <summary>
+/// The session the view-model calls. Its update activation is the program's own
+/// UnavailableUpdateActivationService, which refuses as every code is refused here.
+/// </summary>
+public class WorkspaceSessionTests
+{
+    internal static WorkspaceSession Session(TempDir tmp, string? root, string? fixtures = null, HttpClient? http = null) =>
+        new(tmp.Sub("runtime", "workspace.json"), root, tmp.Sub("Protected"), fixtures, http, new UnavailableUpdateActivationService());
+
+    [Fact]
+    public void Prepare_creates_the_folder_copies_the_manager_config_once_and_records_it()
+    {
+        using var tmp = new TempDir();
+        var source = tmp.Write("""{"Apps":[],"Projector":{"Enabled":true}}""", "data", "watchdog_config.json");
+        var session = Session(tmp, null, tmp.Sub("fixtures"));
+        Assert.Null(session.PendingRoot);
+        session.Prepare(tmp.Sub("fixtures", "site"), source);
+        var workspace = new TalrafenWorkspace(tmp.Sub("fixtures", "site", "Talrafen Ai"));
+        Assert.True(File.Exists(workspace.PathFor("talrafen-root.json")));
+        Assert.Equal(File.ReadAllText(source), File.ReadAllText(workspace.ConfigPath("evrenix")));
+        File.WriteAllText(source, """{"Apps":[]}""");
+        session.Prepare(tmp.Sub("fixtures", "site"), source);   // repeated setup keeps the copy
+        Assert.Contains("Enabled", File.ReadAllText(workspace.ConfigPath("evrenix")));
+        Assert.Equal(workspace.Root, WorkspaceSession.ReadRoot(tmp.Sub("runtime", "workspace.json")));
+        Assert.Equal(workspace.Root, Session(tmp, null).PendingRoot);
+    }
+
+    [Fact]
+    public void Isolated_prepare_refuses_a_folder_outside_the_fixtures()
+    {
+        using var tmp = new TempDir();
+        Assert.Throws<InvalidOperationException>(() => Session(tmp, null, tmp.Sub("fixtures")).Prepare(tmp.Sub("site"), tmp.Sub("none.json")));
+        Assert.False(Directory.Exists(tmp.Sub("site", "Talrafen Ai")));
+        Assert.Null(WorkspaceSession.ReadRoot(tmp.Sub("runtime", "workspace.json")));
+    }
+
+    [Fact]
+    public void Update_preferences_start_at_their_defaults_and_persist()
+    {
+        using var tmp = new TempDir();
+        var session = Session(tmp, null);
+        Assert.Equal(("", "stable", "", true), (session.CatalogAddress, session.Channel, session.ProductId, session.AutoDownloadLatest));
+        session.CatalogAddress = "https://feed.test/releases.json";
+        session.Channel = "beta";
+        session.ProductId = "pro";
+        session.AutoDownloadLatest = false;
+        var reopened = Session(tmp, null);
+        Assert.Equal(("https://feed.test/releases.json", "beta", "pro", false), (reopened.CatalogAddress, reopened.Channel, reopened.ProductId, reopened.AutoDownloadLatest));
+    }
+
+    [Fact]
+    public void Central_configuration_is_saved_and_read_and_the_active_schema_is_enforced()
+    {
+        using var tmp = new TempDir();
+        var ws = tmp.Workspace();
+        var session = Session(tmp, ws.Root);
+        session.SaveConfigurationGridJson("ballmachine", """{"Port":"COM3"}""");
+        Assert.Equal(("COM3", 1L), (session.Read("ballmachine")!.Content["Port"]!.ToString(), session.Read("ballmachine")!.Revision));
+        ManagedRelease.Load(Release.WriteDir(ws.PathFor("BallMachine", "releases", "1.2.0")), "ballmachine").Activate(ws, _ => { });
+        Assert.Throws<InvalidDataException>(() => session.SaveConfigurationGridJson("ballmachine", """{"Port":5}"""));
+        Assert.Throws<InvalidDataException>(() => session.SaveConfigurationGridJson("ballmachine", """{"Port":"A","Port":"B"}"""));
+        session.SaveConfigurationGridJson("ballmachine", """{"Port":"COM4"}""");
+        var saved = session.Read("ballmachine")!;
+        Assert.Equal(("COM4", 2L, 1), (saved.Content["Port"]!.ToString(), saved.Revision, saved.SchemaVersion));
+    }
+
+    [Fact]
+    public void Merge_keeps_site_values_and_adds_the_package_defaults()
+    {
+        using var tmp = new TempDir();
+        var ws = tmp.Workspace();
+        var session = Session(tmp, ws.Root);
+        session.SaveConfigurationGridJson("ballmachine", """{"Port":"COM7","site":"keep"}""");
+        var release = ManagedRelease.Load(Release.WriteDir(ws.PathFor("BallMachine", "releases", "1.2.0")), "ballmachine");
+        session.Merge(release, null);
+        var merged = session.Read("ballmachine")!;
+        Assert.Equal(("COM7", "keep", 10, 2), (merged.Content["Port"]!.ToString(), merged.Content["site"]!.ToString(), merged.Content["speed"]!["max"]!.GetValue<int>(), merged.SchemaVersion));
+    }
+
+    [Fact]
+    public async Task Network_and_install_jobs_are_refused_while_activation_refuses()
+    {
+        using var tmp = new TempDir();
+        using var server = new LocalServer();
+        var ws = tmp.Workspace();
+        var session = Session(tmp, ws.Root, http: server.Client());
+        session.CatalogAddress = "https://feed.test/releases.json";
+        var zip = Release.Zip(tmp.Sub("p.zip"), Release.Files());
+        var release = new CatalogRelease("ballmachine", "1.2.0", "https://feed.test/p.zip", new string('A', 64), 10);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.CatalogAsync(default));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.ProductCatalogAsync(default));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.DownloadAsync(release, null, default));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.InstallAsync("ballmachine", zip, null, null, default));
+        Assert.Empty(server.Asked);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(ws.PathFor("packages")));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(ws.PathFor("BallMachine", "releases")));
+    }
+}
