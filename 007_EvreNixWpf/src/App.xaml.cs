@@ -142,7 +142,7 @@ public partial class App : Application
             Log.Information("EvreNix OTA started in {Mode}, data {DataDirectory}", live ? "Live" : "Isolated", data);
             if (ui)
             {
-                await EvreNix.Wpf.Services.UiValidation.RunAsync(MainWindow, _host.Services.GetRequiredService<EvreNix.Wpf.ViewModels.MainViewModel>(), Path.Combine(root, "artifacts", "preview"));
+                await EvreNix.Wpf.Services.LanguageValidation.RunAsync(MainWindow, _host.Services.GetRequiredService<EvreNix.Wpf.ViewModels.MainViewModel>(), Path.Combine(root, "artifacts", "preview"));
                 Shutdown(0);
             }
             if (workspaceCheck)

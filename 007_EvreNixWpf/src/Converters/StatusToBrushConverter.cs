@@ -9,11 +9,11 @@ public sealed class StatusToBrushConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        // Only Online and Error get their own brushes; every other status and any non-status value
+        // Only Running and Error get their own brushes; every other status and any non-status value
         // shows the warning brush.
         var key = value is ModuleStatus status ? status switch
         {
-            ModuleStatus.Online => "SuccessBrush",
+            ModuleStatus.Running => "SuccessBrush",
             ModuleStatus.Error => "ErrorBrush",
             _ => "WarningBrush"
         } : "WarningBrush";

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using EvreNix.Core.Activation;
 using EvreNix.Core.Models;
 using EvreNix.Core.Services;
-using EvreNix.Core.Updates;
 using EvreNix.Core.Workspace;
 using EvreNix.Windows;
 using EvreNix.Wpf.Services;
@@ -272,17 +271,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand(CanExecute = nameof(CanExtract), IncludeCancelCommand = true)]
     private Task ExtractPackageAsync(CancellationToken token) => Run(async () =>
     {
-        var installed = await _updates.InstallLocalAsync(ZipPath, InstallDirectory, token);
-        Executables.Clear(); foreach (var item in installed.ExecutableCandidates) Executables.Add(item);
-        SelectedExecutable = Executables.FirstOrDefault();
-        // CanExtract guarantees a selected module, so the null-forgiving access holds when the
-        // command runs.
-        _preparedModuleId = SelectedUpgradeModule!.Id;
-        _managedConfigurationReady = false;
-        // Reset the configuration flag before inspecting, so a previously merged configuration
-        // never carries over to a newly extracted package. A null result means the package is
-        // treated as a plain EXE swap.
-        _preparedManagedRelease = ManagedReleaseInspector.TryInspect(installed.Directory, out _);
+        await InstallUpdateAsyncV2(token);
     }, "本地包已解压到独立版本目录；选择入口 EXE 后点击“切换模块路径”。旧版本保留。");
 
     [RelayCommand(CanExecute = nameof(CanActivate))]

@@ -3,13 +3,11 @@ using System.IO;
 using System.Reflection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using EvreNix.Core.Metrics;
 using EvreNix.Core.Models;
 using EvreNix.Core.Services;
 using EvreNix.Windows;
 using EvreNix.Wpf.Services;
 using EvreNix.Updates;
-using EvreNix.Wpf.Diagnostics;
 using EvreNix.Core.Workspace;
 
 namespace EvreNix.Wpf.ViewModels;
@@ -47,7 +45,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             // An explicit installation passed by the caller wins over the current selection in the
             // legacy source list.
-            _ = await _workspace.ImportLegacyAsync(selected ?? SelectedLegacyInstallation(), start);
+            await ImportLegacyUpdateAsync(selected ?? SelectedLegacyInstallation(), start);
         }, start ? "旧安装资料已导入，新版本已启动并通过配置加载验证。" : "旧安装资料已导入；可以稍后 START。");
 
     [RelayCommand(CanExecute = nameof(WorkspaceReady))]
@@ -111,119 +109,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand(CanExecute = nameof(CanCheckProducts), IncludeCancelCommand = true)]
     Task CheckProductsAsync(CancellationToken token) => ProductOperation(async () =>
     {
-        await EnsureUpdatePermissionAsync(token);
-        var address = ResolvedCatalogAddress();
-        var client = new LicensedCatalogClient(await CreateUpdateAuthenticationAsync(token, respectSchedule: true));
-        var profile = await client.DownloadProfileAsync(token);
-        var proposedProfile = ProductCatalogProfile.FromJson(profile.Content);
-        proposedProfile.SetChannel(ResolvedReleaseChannel());
-
-        // With no manager configuration file yet, nothing is installed centrally. The catalogue is
-        // accepted only if it still lists the chosen product, and the per-product sync below is
-        // skipped.
-        if (!File.Exists(_workspace.Active?.ConfigPath("evrenix") ??
-                Path.Combine(_state.StorageDirectory, "watchdog_config.json")))
-        {
-            IProductCatalog? currentProjection = _productCatalogService.Verified(proposedProfile);
-            if (currentProjection is null ||
-                currentProjection.Products.All(p => p.Id != _workspace.ProductId))
-            {
-                // Failing here keeps the earlier catalogue and cache unchanged, rather than
-                // clearing a product set the staff already picked.
-                throw new InvalidOperationException("产品组合已变化；未清除产品库，请重新检查并选择最终组合。");
-            }
-            // The compatibility catalogue is cached before the verified profile, so both are on
-            // disk when modules are refreshed.
-            ProductCatalogProfile.CompatibilityCatalog().CachePhysically(_productCatalogService.CacheDirectory);
-            _productCatalog = currentProjection;
-            _productCatalogService.CachePhysically(profile.Content);
-            CommitPrintersToCatalog();
-            RecoverPositiveOnlyActionSafely();
-            RefreshProductModules();
-            ProductHint = $"已校验 {address}：{_productCatalog.ProfileVersion}。集中目录建立后将继续处理其他候选项。";
-            return;
-        }
-
-        // The proposed profile is verified before caching. A missing projection, no chosen
-        // product, or a product the catalogue no longer lists is all handled as a first install.
-        IProductCatalog? candidateProjection = _productCatalogService.Verified(proposedProfile);
-        var firstInstall = candidateProjection is null || _workspace.ProductId.Length == 0 ||
-            candidateProjection.Products.All(p => p.Id != _workspace.ProductId);
-        // The gate is held for the rest of the method, covering the cache write, the reload and
-        // the per-product syncs.
-        using var _ = ProductCatalogMutationGate.Acquire();
-
-        var multipleFirstSelection = candidateProjection?.Products.Count > 1;
-        // The profile is written to the cache first and then read back through LoadLast, so the
-        // in-memory catalogue always matches what is on disk.
-        _productCatalogService.CachePhysically(profile.Content);
-        if (_productCatalogService.LoadLast() is not { } cachedProjection)
-        {
-            throw new InvalidOperationException("产品目录配置已失效；请更换更新源或重新检查。");
-        }
-
-        var updatedProducts = 0;
-        // On a first install with several products, only the current product is synced; other
-        // product libraries are not fetched until one is chosen.
-        var initialSelection = firstInstall && cachedProjection.Products.Count > 1;
-        if (cachedProjection.Products.Any(p => p.Id == _workspace.ProductId))
-        {
-            updatedProducts += await SyncCurrentPrinterCatalogAsync(client, token);
-        }
-        foreach (var product in cachedProjection.Products)
-        {
-            // The current product was already synced above, so it is skipped to avoid counting it
-            // twice.
-            if (product.Id == _workspace.ProductId || initialSelection)
-            {
-                continue;
-            }
-            if (await CurrentProductCatalogProvider.TryLoadFingerprintsAsync(client, product.Id, product.Name)
-                is not null)
-            {
-                updatedProducts++;
-            }
-        }
-
-        // On a first install the catalogue is not adopted here. It is adopted when a product is
-        // confirmed, or on a later check once a product is set.
-        if (firstInstall)
-        {
-            var auto = MachineProductDetection.PreferredAfterscanProductId();
-            var active = cachedProjection.Products.FirstOrDefault(p => p.Id == auto);
-            // The detected product is confirmed automatically when it is the only entry, or when
-            // it needs no stability check before first selection. Otherwise staff must choose it.
-            if (active is not null && (cachedProjection.Products.Count == 1 || !RequiresStabilityBeforeFirstSelection(active)))
-            {
-                // This nested product operation returns at once because IsBusy is already set, so
-                // nothing is confirmed or downloaded on this path.
-                await ConfirmProductAsync(token);
-            }
-            else if (cachedProjection.Products.Count == 1)
-            {
-                ProductHint = string.IsNullOrWhiteSpace(auto) ?
-                    "产品已校验；请先关闭 ptc31 或确认它属于本机，然后重新“检查更新”。" :
-                    MachineProductDetection.SafeScanProductId(auto) ?
-                        "本机打印机尚无可信集中库，请连接集中目录后再安装。" :
-                        "产品库通过校验；请确认 SN 和防伪码后确认产品型号。";
-            }
-            else
-            {
-                ProductHint = multipleFirstSelection
-                    ? "首次安装可见 " + cachedProjection.Products.Count + " 个入口；请只选择当前产品族。" +
-                      "首次安装不会自动写任何选项。启动为“模拟模式”时无需填写，因此模拟应用可下载。"
-                    : "产品已校验；首次安装需要确认目标型号。";
-            }
-            return;
-        }
-
-        // Only a catalogue that lists the current product reaches this point, so the module rows
-        // below are filled.
-        _productCatalog = cachedProjection;
-        CommitPrintersToCatalog();
-        RecoverPositiveOnlyActionSafely();
-        RefreshProductModules();
-        ProductHint = $"已校验 {address} 清单 {_productCatalog.ProfileVersion}；已验证 {updatedProducts} 个产品库";
+        await RefreshProductCatalogAsync(token);
     });
 
     [RelayCommand(CanExecute = nameof(CanChooseProduct), IncludeCancelCommand = true)]
@@ -375,233 +261,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand(CanExecute = nameof(CanInstallProduct), IncludeCancelCommand = true)]
     Task InstallProductModuleAsync(ProductModuleViewModel row, CancellationToken token) => ProductOperation(async () =>
     {
-        await EnsureUpdatePermissionAsync(token);
-        // Every module except the printer goes through this branch and returns at its end; the
-        // printer path follows after it.
-        if (row.ModuleId != TalrafenWorkspace.Printer)
-        {
-            if (row.Package?.Strategy is FlashStrategy.Reflash or FlashStrategy.PrinterFactorytestReflash)
-            {
-                // If the SN and anti-counterfeit code cannot be read, install stops here before
-                // any package is touched.
-                try
-                {
-                    var scanFact = await ReadScanFactForConfirmationAsync(row.SelectedProductId, _selectedModel, token);
-                    if (scanFact is not null)
-                    {
-                        row.Package.FlashConfirmation?.AuthorizeConfiguration(scanFact.Sn, scanFact.Am);
-                    }
-                }
-                catch
-                {
-                    ProductHint = "请输入正确的 SN 和防伪码后再安装。";
-                    return;
-                }
-                var blocker = PrinterPreparationBlocker();
-                if (blocker is not null)
-                {
-                    ProductHint = blocker;
-                    return;
-                }
-            }
-            if (IsPrinterCyvivelProductId(row.SelectedProductId))
-            {
-                if (await _workspace.InstallAsync(
-                    TalrafenWorkspace.Printer,
-                    PrinterDownloadedPackagePath(row.SelectedProductId),
-                    new Progress<double>(n => InstallProgress = n),
-                    token) is { } release)
-                {
-                    // The new release directory is swapped in before preparation, so a failed
-                    // preparation has to be undone with the rollback below.
-                    await _workspace.PrintController.ReplaceAtomicallyAsync(release.Directory, token);
-                    var preparedTarget = PrinterEmulatorActionTarget(row.SelectedProductId);
-                    if (!await _workspace.PrepareAsync(TalrafenWorkspace.Printer, preparedTarget))
-                    {
-                        // The current state is backed up before reinstalling the package. Every
-                        // exit path restores that backup, including when the reinstall throws.
-                        await _workspace.PrintController.PrepareReinstallBackupAtomicallyAsync(release.Directory, token);
-                        try
-                        {
-                            ModuleConfigStatus rollback = await _workspace.InstallAsync(
-                                TalrafenWorkspace.Printer,
-                                row.Package!.Download,
-                                new Progress<double>(n => InstallProgress = n),
-                                token);
-                            if (!rollback.IsCurrent)
-                            {
-                                _workspace.PrintController.RestorePrepareReinstallBackupAtomically();
-                                ProductHint = "模拟程序及配合程序已恢复到产品发布；请使用值守设置写保护此资料夹。";
-                                return;
-                            }
-                            await _workspace.SwitchAsync(TalrafenWorkspace.Printer, ModuleLaunchProfile.Managed);
-                            _workspace.PrintController.RestorePrepareReinstallBackupAtomically();
-                        }
-                        catch
-                        {
-                            _workspace.PrintController.RestorePrepareReinstallBackupAtomically();
-                            throw;
-                        }
-                        ProductHint = "模拟程序及配合程序已恢复到产品发布；请使用值守设置写保护此资料夹。";
-                        return;
-                    }
-                }
-            }
-            else if (row.Package is not null && await _workspace.InstallAsync(
-                row.ModuleId,
-                row.Package.Download,
-                new Progress<double>(n => InstallProgress = n),
-                token) is { } managedRelease)
-            {
-                await _workspace.PrintController.ReplaceAtomicallyAsync(managedRelease.Directory, token);
-            }
-            else
-            {
-                ProductHint = "集中程序包已取消、过期或校验失败；没有读取或写入配置。";
-                row.Status = "未更改";
-                return;
-            }
-            // A backup product id is only set for the printer module; cyvivel products map to
-            // the shared cyvivel printer id.
-            var backupProductId = row.ModuleId == TalrafenWorkspace.Printer
-                ? IsPrinterCyvivelProductId(row.SelectedProductId)
-                    ? PrinterEmulator.CyvivelPrinterId
-                    : row.SelectedProductId
-                : null;
-            await CommitDownloadedProductPackageAsync(row.Package!, row.ModuleId, token, prepared: true, backupProductId);
-            if (!ModuleConfigurationAdapters.RequiresPreparation(row.ModuleId)
-                && row.ModuleId != TalrafenWorkspace.Modules.Single(m => m.LegacyId == LegacyModule.Printer).Id)
-            {
-                await _workspace.PrintController.PrepareCurrentPrinterAsync(row.Package, token);
-            }
-            RecoverPositiveOnlyActionSafely();
-            return;
-        }
-        string? packagePath;
-        var selectedProductId = row.SelectedProductId;
-        if (row.Package?.Strategy is FlashStrategy.Reflash or FlashStrategy.Normalfactory or FlashStrategy.Comparisonchip1562 or FlashStrategy.Toolwin or FlashStrategy.Toolmacos)
-        {
-            // This call is not awaited, so any failure in it is not observed here and does not
-            // stop the install.
-            ConfirmOrderedReleaseAsync(row.Package.FlashConfirmation!, null, token);
-            var blocker = PrinterPreparationBlocker();
-            if (blocker is not null)
-            {
-                ProductHint = blocker;
-                return;
-            }
-        }
-        if (row.ModuleId == TalrafenWorkspace.Printer)
-        {
-            packagePath = PrinterDownloadedPackagePath(selectedProductId);
-            if (await _workspace.InstallAsync(
-                row.ModuleId,
-                packagePath,
-                new Progress<double>(n => InstallProgress = n),
-                token) is not { } prepared)
-            {
-                ProductHint = "集中程序包已取消、过期或校验失败；没有读取或写入配置。";
-                row.Status = "未更改";
-                return;
-            }
-            await _workspace.PrintController.ReplaceAtomicallyAsync(prepared.Directory, token);
-            if (row.Package?.Strategy is FlashStrategy.Normalfactory or FlashStrategy.Comparisonchip1562 or FlashStrategy.Toolwin or FlashStrategy.Toolmacos)
-            {
-                try
-                {
-                    await EvreNix.Windows.ComparisonchipBrokerClient.PrepareFactoryModeAsync(
-                        row.Package.FlashConfirmation!,
-                        prepared.Directory,
-                        token);
-                    if (row.Package.Strategy == FlashStrategy.Comparisonchip1562
-                        && !string.IsNullOrWhiteSpace(row.SelectedAutomaticFixId))
-                    {
-                        await EvreNix.Windows.ComparisonchipBrokerClient.PreparePowerLossProtectionAsync(
-                            _workspace.ProductId,
-                            (_selectedModel ?? "4001").Trim(),
-                            data =>
-                            {
-                                var realPath = data.Root + _selectedPrinterHost!.RealRelativePath;
-                                _workspace.PrintController.InterruptibleData.Replace(realPath, File.ReadAllBytes(data.RealPath));
-                            },
-                            token);
-                        RefreshSelectedPrinter();
-                    }
-                    if (row.Package.Strategy == FlashStrategy.Comparisonchip1562)
-                    {
-                        await EvreNix.Windows.ComparisonchipBrokerClient.PreparePrintDirectoryRestoreAsync(
-                            _workspace.ProductId,
-                            (_selectedModel ?? "1562").Trim(),
-                            data =>
-                            {
-                                var realDirectory = data.Root + RealModule.Host.PrintDirectoryPath;
-                                _workspace.PrintController.InterruptibleData.ReplaceDirectory(realDirectory, data.SourcePath);
-                            },
-                            token);
-                        RefreshSelectedPrinter();
-                    }
-                }
-                catch
-                {
-                    await _workspace.PrintController.PrepareReinstallBackupAtomicallyAsync(prepared.Directory, token);
-                    try
-                    {
-                        var packagePathForRollback = PrinterDownloadedPackagePath(selectedProductId);
-                        var rollback = await _workspace.InstallAsync(
-                            TalrafenWorkspace.Printer,
-                            packagePathForRollback,
-                            new Progress<double>(n => InstallProgress = n),
-                            token);
-                        if (!rollback.IsCurrent)
-                        {
-                            _workspace.PrintController.RestorePrepareReinstallBackupAtomically();
-                            // A bare throw inside this catch rethrows the exception caught here,
-                            // not the original failure.
-                            throw;
-                        }
-                        await _workspace.SwitchAsync(TalrafenWorkspace.Printer, ModuleLaunchProfile.Managed);
-                        _workspace.PrintController.RestorePrepareReinstallBackupAtomically();
-                    }
-                    catch
-                    {
-                        _workspace.PrintController.RestorePrepareReinstallBackupAtomically();
-                        throw;
-                    }
-                    throw;
-                }
-            }
-        }
-        else
-        {
-            packagePath = row.Package!.Download;
-            if (await _workspace.InstallAsync(
-                row.ModuleId,
-                packagePath,
-                new Progress<double>(n => InstallProgress = n),
-                token) is { } managedRelease)
-            {
-                await _workspace.PrintController.ReplaceAtomicallyAsync(managedRelease.Directory, token);
-            }
-            else
-            {
-                ProductHint = "集中程序包已取消、过期或校验失败；没有读取或写入配置。";
-                row.Status = "未更改";
-                return;
-            }
-        }
-        await CommitDownloadedProductPackageAsync(
-            row.Package!,
-            row.ModuleId,
-            token,
-            prepared: true,
-            row.ModuleId == TalrafenWorkspace.Printer ? selectedProductId : null);
-        if (!ModuleConfigurationAdapters.RequiresPreparation(row.ModuleId)
-            && row.ModuleId != TalrafenWorkspace.Modules.Single(m => m.LegacyId == LegacyModule.Printer).Id)
-        {
-            await _workspace.PrintController.PrepareCurrentPrinterAsync(row.Package, token);
-        }
-        RecoverPositiveOnlyActionSafely();
-        await RepairProductionInvariantAsync(row.ModuleId, token, row.ModuleId == TalrafenWorkspace.Printer ? selectedProductId : null);
+        await InstallProductPackageAsync(row, token);
     });
 
     bool CanInstallProductAfterBusy(ProductModuleViewModel? row) =>
@@ -757,8 +417,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand(CanExecute = nameof(CanDownloadRelease), IncludeCancelCommand = true)]
     Task DownloadReleaseAsync(CancellationToken token) => Run(async () =>
     {
-        await EnsureUpdatePermissionAsync(token);
-        await CommitDownloadedProductPackageAsync(SelectedRelease!, SelectedUpgradeModule?.Id, token, prepared: false);
+        await RunDownloadAsync(token);
     }, "下载完成，文件大小与 SHA-256 已核对。点击安装后仍需准备集中配置及明确切换。");
 
     async Task InstallManagedAsync(
@@ -823,24 +482,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
             returned =>
             {
                 _workspace.SaveConfigurationGridJson(id, returned);
-                // A printer save marks the prepared release ready only when its configuration
-                // state is Ready or Absent.
-                if (id == TalrafenWorkspace.Printer && _preparedManagedRelease is not null
-                    && ManagedConfiguration.State(
-                        _preparedManagedRelease,
-                        _workspace.ProgramLocalConfigPath(_preparedManagedRelease),
-                        _workspace.GlobalConfigPath(_preparedManagedRelease, _managedConfigurationReady))
-                        is ManagedConfigurationState.Ready or ManagedConfigurationState.Absent)
-                {
-                    _managedConfigurationReady = true;
-                }
-                ConfigurationDocumentChanged(id);
-                if (TryCommitExitedWatchdogSelection())
-                {
-                    ApplySessionLogCapability();
-                }
-                _pendingDiagnosticMessage = "配置已保存并通过完整性验证";
-                ShowPendingDiagnostic();
             });
     }
     [RelayCommand(CanExecute = nameof(WorkspaceReady))]

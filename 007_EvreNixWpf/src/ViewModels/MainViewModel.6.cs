@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using EvreNix.Core.Models;
-using EvreNix.Core.Ports;
 using EvreNix.Core.Workspace;
 using EvreNix.Updates;
 using EvreNix.Windows;

@@ -18,8 +18,7 @@ public partial class MainViewModel
     /// Refuses to start while a legacy migration journal exists, and stops runtime again if startup
     /// confirmation fails.
     /// </summary>
-    [RelayCommand]
-    private async Task Start()
+    private async Task StartAndVerifyManagedAsync()
     {
         if (!_manager.GetState().CanStart) throw new InvalidOperationException("当前没有可启动的已准备应用，或系统仍在启停处理中。");
         var w = _workspace.Active;
@@ -28,7 +27,7 @@ public partial class MainViewModel
             // A leftover journal means an interrupted migration; starting would run apps against a
             // half-moved directory.
             if (File.Exists(new MigrationTransaction(w).JournalPath)) throw new InvalidOperationException("旧目录迁移尚未完成，请先恢复。");
-            var releases = TalrafenWorkspace.Modules.Where(m => m.LegacyId is not null).Select(m => w.Release(m.Id)).OfType<ManagedRelease>().ToArray();
+            var releases = TalrafenWorkspace.Modules.Where(m => m.LegacyId is not null).Select(m => ManagedRelease.Active(w, m.Id)).OfType<ManagedRelease>().ToArray();
             // Complete every schema-2 write before runtime receives control.
             foreach (var release in releases)
             {
@@ -48,7 +47,8 @@ public partial class MainViewModel
                     if (watch.Elapsed > TimeSpan.FromSeconds(45)) throw new TimeoutException("受管应用未能完成启动，请检查模块日志。");
                     await Task.Delay(200);
                 }
-                await ManagedStartupVerifier.VerifyAsync(w, releases, id => _manager.GetState().Modules.FirstOrDefault(m => m.Id == id)?.Pid);
+                // Releases carry the canonical id; the manager's modules carry the legacy App_n id.
+                await ManagedStartupVerifier.VerifyAsync(w, releases, id => _manager.GetState().Modules.FirstOrDefault(m => m.Id == TalrafenWorkspace.Module(id).LegacyId)?.Pid, CancellationToken.None);
             }
             catch (Exception)
             {

@@ -14,25 +14,19 @@ using EvreNix.Wpf.Services;
 
 namespace EvreNix.Wpf.ViewModels;
 
-public partial class MainViewModel(
-    IManagerService manager,
-    ILocalUpdateService updates,
-    INavigationService navigation,
-    IDesktopDialogs dialogs,
-    IUpdateActivationService activation,
-    IWorkspaceSession workspace) : ObservableObject, IDisposable {
-    private readonly IUpdateActivationService _activation = activation;
+public partial class MainViewModel : ObservableObject, IDisposable {
+    private readonly IUpdateActivationService? _activation;
     private const string TrackerId = "App_1";
     private const string CourtId = "App_3";
-    private readonly IManagerService _manager = manager;
-    private readonly ILocalUpdateService _updates = updates;
-    private readonly INavigationService _navigation = navigation;
-    private readonly IDesktopDialogs _dialogs = dialogs;
-    private readonly IWorkspaceSession _workspace = workspace;
-    private readonly System.Windows.Threading.DispatcherTimer _timer = new();
+    private readonly IManagerService _manager;
+    private readonly ILocalUpdateService _updates;
+    private readonly INavigationService _navigation;
+    private readonly IDesktopDialogs _dialogs;
+    private readonly IWorkspaceSession _workspace;
+    private readonly System.Windows.Threading.DispatcherTimer _timer;
     private string? _preparedModuleId;
 
-    [ObservableProperty] private ManagerState state = manager.GetState();
+    [ObservableProperty] private ManagerState _state;
     [ObservableProperty] private bool isError;
 
     [ObservableProperty]
@@ -45,7 +39,6 @@ public partial class MainViewModel(
     private bool bootDelay;
     [ObservableProperty] private bool projectorEnabled;
     [ObservableProperty] private double installProgress;
-    [ObservableProperty] private string selectedExecutable = string.Empty;
     [ObservableProperty] private ModuleCardViewModel? selectedUpgradeModule;
     [ObservableProperty]
     private bool replaceLegacyConfiguration;
@@ -188,6 +181,42 @@ public partial class MainViewModel(
         }
         catch (IOException) { return null; }
         catch (UnauthorizedAccessException) { return null; }
+    }
+
+    private async Task CalibrateTrackerCoreAsync()
+    {
+        var executable = FindCalibrator();
+        var (arguments, config) = CalibratorTarget();
+        var info = new System.Diagnostics.ProcessStartInfo(executable) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(executable)! };
+        foreach (var argument in arguments) info.ArgumentList.Add(argument);
+        using var process = System.Diagnostics.Process.Start(info) ?? throw new InvalidOperationException("BallCalibrator 未能启动。");
+        _manager.SetCalibratorProcess(process.Id);
+        try
+        {
+            // The calibrator saves while it stays open and then waits for BallTracker to come back,
+            // so each change of the config file restarts the tracker until the calibrator exits.
+            var hash = HashFile(config);
+            while (!process.HasExited)
+            {
+                await Task.Delay(1000);
+                var current = HashFile(config);
+                if (current is null || current == hash) continue;
+                hash = current;
+                if (Module(TrackerId)?.Pid is null) continue;
+                await _manager.CloseModuleAsync(TrackerId);
+                await _manager.StartModuleAsync(TrackerId);
+            }
+        }
+        finally { _manager.SetCalibratorProcess(null); }
+    }
+
+    /// <summary>Activation callback: points the selected module at the new entry point and shows it.</summary>
+    private void RefreshExecutables(string path)
+    {
+        _manager.SetExecutable(SelectedUpgradeModule!.Id, path);
+        Executables.Clear();
+        Executables.Add(path);
+        SelectedExecutable = path;
     }
 
     public string ModeLabel => State.Mode == RuntimeMode.Live ? "现场控制模式" : "隔离验证模式";
