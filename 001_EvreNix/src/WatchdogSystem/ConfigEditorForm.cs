@@ -148,6 +148,7 @@ public class ConfigEditorForm : ThemedForm
             mainControl = _tabControl;
         }
         Controls.Add(mainControl);
+        mainControl.BringToFront();
     }
 
     // ── スクロールパネル構築 ──────────────────────────────────

@@ -141,6 +141,7 @@ public class ConfigInheritForm : ThemedForm
         });
 
         Controls.Add(_grid);
+        _grid.BringToFront();
 
         // ── Bottom bar ────────────────────────────────────────────────────────
         var bottom = new Panel { Dock = DockStyle.Bottom, Height = 48,

@@ -173,6 +173,6 @@ namespace WatchdogSystem
         /// A tuple list; System.Text.Json doesn't serialize tuple fields by default, so its items
         /// aren't written to or read from JSON.
         /// </summary>
-        public List<(string TargetPath, string FileName)> ConfigFiles { get; set; } = new();
+        public List<(string Label, string FilePath)> ConfigFiles { get; set; } = new();
     }
 }

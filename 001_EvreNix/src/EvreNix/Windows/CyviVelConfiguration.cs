@@ -166,7 +166,7 @@ public static class CyviVelConfiguration
         }
     }
 
-    internal static void CopyFile(string source, string target, bool replace)
+    internal static void CopyFile(string source, string target, bool replace = false)
     {
         LegacyInstallDetector.CheckPath(source);
         LegacyInstallDetector.CheckPath(target);
@@ -184,7 +184,7 @@ public static class CyviVelConfiguration
     /// The 10,000-entry limit applies to each directory level separately. Lock files and
     /// ".pending." temporaries are skipped.
     /// </summary>
-    internal static void CopyTree(string source, string target, bool replace)
+    internal static void CopyTree(string source, string target, bool replace = false)
     {
         if (!Directory.Exists(source)) return;
         LegacyInstallDetector.CheckPath(source);

@@ -1,0 +1,55 @@
+using System.Text.Json.Nodes;
+using EvreNix.Core.Workspace;
+
+namespace EvreNix.Tests.Windows;
+
+/// <summary>A temporary folder per test class, a Talrafen Ai workspace in it and releases of the stand-in module.</summary>
+public abstract class WindowsKit : IDisposable
+{
+    protected readonly string Root = Directory.CreateTempSubdirectory("evrenix-win-").FullName;
+
+    public virtual void Dispose() { try { Directory.Delete(Root, true); } catch (IOException) { } }
+
+    protected TalrafenWorkspace Workspace(string name = "Talrafen Ai")
+    {
+        var workspace = new TalrafenWorkspace(Path.Combine(Root, name));
+        workspace.Initialize();
+        return workspace;
+    }
+
+    protected static string Write(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    /// <summary>
+    /// Installs a release whose entry point is the stand-in module (stubs/EvreNix.TestApp, copied
+    /// into the test output by its project reference): its apphost renamed to EvreNix.TestApp.exe.
+    /// </summary>
+    protected static ManagedRelease Release(TalrafenWorkspace workspace, string moduleId, string? adapter = null, JsonObject? defaults = null,
+        int lifecycle = 1, bool startupReport = false, string? variant = null, string version = "2.0.0", string mainFile = "config.json")
+    {
+        var module = TalrafenWorkspace.Module(moduleId);
+        var directory = workspace.PathFor(module.DirectoryName, "releases", version);
+        Directory.CreateDirectory(directory);
+        foreach (var file in new[] { "EvreNix.TestApp.dll", "EvreNix.TestApp.runtimeconfig.json", "EvreNix.TestApp.deps.json" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(directory, file));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "EvreNix.TestApp.exe" : "EvreNix.TestApp"), Path.Combine(directory, "EvreNix.TestApp.exe"));
+        Write(Path.Combine(directory, "defaults.json"), (defaults ?? new JsonObject { ["camera"] = new JsonObject { ["fps"] = 60 } }).ToJsonString());
+        Write(Path.Combine(directory, "schema.json"), """{"type":"object"}""");
+        Write(Path.Combine(directory, "module.manifest.json"), new JsonObject
+        {
+            ["contractVersion"] = 1, ["moduleId"] = module.Id, ["directoryName"] = module.DirectoryName, ["legacyHeartbeatAppId"] = module.LegacyId,
+            ["version"] = version, ["minimumManagerVersion"] = "1.14.0", ["entryPoint"] = "EvreNix.TestApp.exe", ["variant"] = variant, ["startupReport"] = startupReport,
+            ["configuration"] = new JsonObject
+            {
+                ["applyMode"] = "restart", ["writeMode"] = "managerOwned", ["mergePolicy"] = "addMissingObjectPropertiesKeepExistingArrays", ["mainFileName"] = mainFile,
+                ["schemaVersion"] = 1, ["readableSchemaVersions"] = new JsonObject { ["min"] = 1, ["max"] = 1 }, ["defaultsPath"] = "defaults.json",
+                ["schemaPath"] = "schema.json", ["adapter"] = adapter, ["lifecycleVersion"] = lifecycle
+            }
+        }.ToJsonString());
+        return ManagedRelease.Load(directory, moduleId);
+    }
+}
