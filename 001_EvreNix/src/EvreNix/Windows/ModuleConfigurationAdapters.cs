@@ -56,10 +56,18 @@ public static class ModuleConfigurationAdapters
         {
             BackupModes(workspace);
         }
+        return PrepareReported(workspace, release, previousExecutable);
+    }
+
+    /// <summary>
+    /// Takes the plain parameters the release itself reports with --ota-prepare into the central store.
+    /// </summary>
+    internal static ConfigSnapshot PrepareReported(TalrafenWorkspace workspace, ManagedRelease release, string? previousExecutable)
+    {
         var store = new ConfigurationStore(workspace);
-        var before = store.Read("ballmachine");
+        var before = store.Read(release.ModuleId);
         var report = Invoke(workspace, release, "--ota-prepare", previousExecutable);
-        var plain = report["plain"] as JsonObject ?? throw new InvalidDataException("BallMachine 未返回有效配置。");
+        var plain = report["plain"] as JsonObject ?? throw new InvalidDataException($"{Name(release)} 未返回有效配置。");
         // Missing keys are filled from defaults before validation, so a module report that omits
         // newer settings still passes the schema.
         ConfigurationStore.AddMissing(plain, release.Defaults, "");
@@ -69,9 +77,9 @@ public static class ModuleConfigurationAdapters
         if (before is null || !JsonNode.DeepEquals(before.Content, plain))
         {
             // The revision read earlier is passed back, or 0 when nothing was stored yet.
-            store.Save("ballmachine", plain, before?.Revision ?? 0, release.SchemaVersion, release.Schema);
+            store.Save(release.ModuleId, plain, before?.Revision ?? 0, release.SchemaVersion, release.Schema);
         }
-        var snapshot = store.Merge("ballmachine", release.Defaults, release.Schema, release.SchemaVersion);
+        var snapshot = store.Merge(release.ModuleId, release.Defaults, release.Schema, release.SchemaVersion);
         Check(workspace, release);
         return snapshot;
     }
@@ -88,7 +96,7 @@ public static class ModuleConfigurationAdapters
         }
     }
 
-    private static JsonObject Invoke(TalrafenWorkspace workspace, ManagedRelease release, string command, string? source)
+    internal static JsonObject Invoke(TalrafenWorkspace workspace, ManagedRelease release, string command, string? source)
     {
         workspace.Check(release.EntryPoint);
         var info = new ProcessStartInfo(release.EntryPoint)
@@ -99,7 +107,7 @@ public static class ModuleConfigurationAdapters
             RedirectStandardOutput = true,
             RedirectStandardError = true
         };
-        foreach (var value in new[] { command, "--talrafen-root", workspace.Root, "--module-id", "ballmachine", "--config-mode", "managed" })
+        foreach (var value in new[] { command, "--talrafen-root", workspace.Root, "--module-id", release.ModuleId, "--config-mode", "managed" })
         {
             info.ArgumentList.Add(value);
         }
@@ -109,7 +117,7 @@ public static class ModuleConfigurationAdapters
             info.ArgumentList.Add(source);
         }
         info.Environment["TALRAFEN_AI_ROOT"] = workspace.Root;
-        using var process = Process.Start(info) ?? throw new IOException("无法启动 BallMachine 配置检查。");
+        using var process = Process.Start(info) ?? throw new IOException($"无法启动 {Name(release)} 配置检查。");
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
         // After Kill the second wait lets the process tree exit before the timeout is reported.
@@ -117,23 +125,25 @@ public static class ModuleConfigurationAdapters
         {
             process.Kill(true);
             process.WaitForExit();
-            throw new TimeoutException("BallMachine 配置检查超时。");
+            throw new TimeoutException($"{Name(release)} 配置检查超时。");
         }
         var output = stdout.GetAwaiter().GetResult();
         var error = stderr.GetAwaiter().GetResult();
         if (process.ExitCode != 0)
         {
-            throw new InvalidDataException($"BallMachine 配置检查失败（{process.ExitCode}）：{error.Trim()}");
+            throw new InvalidDataException($"{Name(release)} 配置检查失败（{process.ExitCode}）：{error.Trim()}");
         }
         var obj = StrictJson.Object(output);
         // A report from a different build than the release being installed is rejected even when
         // it says ok.
         if (obj["ok"]?.GetValue<bool>() != true || obj["version"]?.GetValue<string>() != release.Version)
         {
-            throw new InvalidDataException("BallMachine 配置报告版本不一致。");
+            throw new InvalidDataException($"{Name(release)} 配置报告版本不一致。");
         }
         return obj;
     }
+
+    private static string Name(ManagedRelease release) => TalrafenWorkspace.Module(release.ModuleId).DirectoryName;
 
     private static void BackupModes(TalrafenWorkspace workspace)
     {
