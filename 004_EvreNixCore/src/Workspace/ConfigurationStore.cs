@@ -274,7 +274,7 @@ public sealed class ConfigurationStore(TalrafenWorkspace workspace)
             ? new JsonArray(arr.Select(Canonical).ToArray())
             : node?.DeepClone();
     }
-    private static void NormalizeKnownNames(string id, JsonObject content)
+    public static void NormalizeKnownNames(string id, JsonObject content)
     {
         if (TalrafenWorkspace.Module(id).Id != "ballmachine")
         {

@@ -29,14 +29,9 @@ public static class LegacyParameterMigration
             if (path is null || !File.Exists(path)) continue;
             LegacyInstallDetector.CheckPath(path);
             var legacy = StrictJson.Object(File.ReadAllText(path));
-            if (module.ModuleId == "ballmachine")
-            {
-                // Port is the one known alias (as the configuration store normalises it); other
-                // spellings are left for the migration report.
-                var variants = legacy.Where(p => p.Key.Equals("Port", StringComparison.OrdinalIgnoreCase)).Select(p => p.Key).ToArray();
-                if (variants.Length > 1) throw new InvalidDataException("存在多个大小写不同的端口字段，请明确选择来源。");
-                if (variants is [var key] && key != "Port") { legacy["Port"] = legacy[key]?.DeepClone(); legacy.Remove(key); }
-            }
+            // Port is the one known alias, normalised as the configuration store does it; other
+            // spellings are left for the migration report.
+            ConfigurationStore.NormalizeKnownNames(module.ModuleId, legacy);
             // CyviVel's import forces these off, so an imported config never starts them itself.
             if (module.ModuleId == "cyvivel" && legacy["externalPrograms"] is JsonObject programs)
                 foreach (var item in new[] { "enableBallMachine", "autoStartBallMachine", "enableCamera", "autoStartCamera" }) programs[item] = false;
