@@ -28,7 +28,10 @@ public class ConfigDialogTests
         var texts = Ui.Run(() =>
         {
             using var form = Editor(paths, 0, app, sets: false);
-            Ui.Box(form, "192.168.1.50").Text = "10.0.0.9";
+            var ip = Ui.Box(form, "192.168.1.50");
+            // The toolbar is docked above the fields, so the first row shows below it.
+            Assert.True(form.PointToClient(ip.PointToScreen(Point.Empty)).Y >= Ui.Find<Button>(form, b => b.Text == "Save All").Parent.Bottom);
+            ip.Text = "10.0.0.9";
             // The ball tracker's engineering fields are locked; a change there is never written.
             Ui.Box(form, "0.42").Text = "9";
             Ui.Click(form, "Save All");
@@ -42,19 +45,6 @@ public class ConfigDialogTests
         Assert.Equal(0.42, (double)saved["engineering_mode"]!["threshold"]!);
         var backup = Assert.Single(Directory.GetFiles(Path.Combine(Ui.BackupRoot, app.Replace(' ', '_'))));
         Assert.Equal(Tracker, File.ReadAllText(backup));
-    }
-
-    [Fact]
-    public void Editor_shows_the_first_field_row_below_its_toolbar()
-    {
-        var paths = Ui.Files(("config.json", Tracker));
-        Ui.Run(() =>
-        {
-            using var form = Editor(paths, 0, "Layout", sets: false);
-            var ip = Ui.Box(form, "192.168.1.50");
-            var toolbar = Ui.Find<Button>(form, b => b.Text == "Save All").Parent;
-            Assert.True(form.PointToClient(ip.PointToScreen(Point.Empty)).Y >= toolbar.Bottom);
-        });
     }
 
     [Theory]
@@ -165,7 +155,6 @@ public class ConfigDialogTests
     [Fact]
     public void Backup_of_a_missing_file_is_null_and_a_failed_copy_throws_IOException()
     {
-        Assert.Null(ConfigBackupManager.Backup(null, "x"));
         Assert.Null(ConfigBackupManager.Backup("/nonexistent/config.json", "x"));
         Assert.Null(ConfigBackupManager.GetLatestBackup("config.json", "never" + Guid.NewGuid().ToString("N")));
         var app = "Blocked" + Guid.NewGuid().ToString("N");

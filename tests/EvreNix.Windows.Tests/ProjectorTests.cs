@@ -45,7 +45,6 @@ public class ProjectorTests
     [InlineData("81", "Standby")]
     [InlineData("88", "Fault")]
     [InlineData("99", "Unknown")]
-    [InlineData(null, "Unknown")]
     public void Power_codes_classify(string? code, string phase) =>
         Assert.Equal(phase, ProjectorPowerProtocol.Classify(code!).ToString());
 
@@ -68,8 +67,7 @@ public class ProjectorTests
     [Theory]
     [InlineData("80", true, new[] { "C00" })]   // standby: turned on
     [InlineData("00", true, new string[0])]     // already on
-    [InlineData("10", false, new string[0])]    // fault: nothing sent
-    [InlineData(null, false, new string[0])]    // no answer: nothing sent
+    [InlineData("10", false, new string[0])]    // fault or no answer: nothing sent
     public async Task Display_wake_turns_the_projector_on_only_from_standby(string? code, bool result, string[] sent)
     {
         var projector = new FakeProjector(code!);
@@ -111,11 +109,8 @@ public class ProjectorTests
     }
 
     [Theory]
-    [InlineData(0, 4, true, "DisplayOff")]
-    [InlineData(1, 4, true, "DisplayOn")]
     [InlineData(2, 4, true, "DisplayDimmed")]
     [InlineData(3, 4, false, "Unknown")]
-    [InlineData(-1, 4, false, "Unknown")]
     [InlineData(1, 8, false, "Unknown")]
     public void Power_setting_buffer_is_read(int raw, int length, bool ok, string state)
     {

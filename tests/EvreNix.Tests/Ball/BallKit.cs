@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using System.Text.Json.Nodes;
 using BallCalibrator.Core;
 using EvreNix.Core.Workspace;
+using EvreNix.Tests.Core;
 
 namespace EvreNix.Tests.Ball;
 
@@ -22,16 +23,10 @@ public sealed class BallDir : IDisposable
     }
     """;
 
-    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ball-" + Guid.NewGuid().ToString("N"));
-    public BallDir() => Directory.CreateDirectory(Path);
-    public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
-
-    public string File(string name = "balltracker_config.json")
-    {
-        var file = System.IO.Path.Combine(Path, name);
-        System.IO.File.WriteAllText(file, Config);
-        return file;
-    }
+    private readonly TempDir _tmp = new();
+    public string Path => _tmp.Root;
+    public void Dispose() => _tmp.Dispose();
+    public string File(string name = "balltracker_config.json") => _tmp.Write(Config, name);
 
     /// <summary>An EvreNix root whose manager has saved the config once (revision 1, with metadata).</summary>
     public TalrafenWorkspace Managed()

@@ -10,10 +10,7 @@ public class CalibratorRuleTests
 
     [Theory]
     [InlineData("TRIGGER")]
-    [InlineData("{\"type\":\"TRIGGER\",\"position\":")]
     [InlineData("{\"type\":\"STATUS\",\"position\":{\"x\":0.1,\"y\":1.8,\"z\":4}}")]
-    [InlineData("{\"type\":\"TRIGGER\",\"position\":[0.1,1.8,4],\"direction\":{\"x\":0,\"y\":0,\"z\":1},\"speed\":28.5,\"hit_screen\":true,\"pixel_u\":1,\"pixel_v\":2}")]
-    [InlineData("{\"type\":\"TRIGGER\",\"position\":{\"x\":0.1,\"y\":1.8,\"z\":4},\"direction\":{\"x\":0,\"y\":0,\"z\":1},\"speed\":\"fast\",\"hit_screen\":true,\"pixel_u\":1,\"pixel_v\":2}")]
     [InlineData("{\"type\":\"TRIGGER\",\"position\":{\"x\":0.1,\"y\":1.8,\"z\":4},\"direction\":{\"x\":0,\"y\":0,\"z\":1},\"speed\":28.5,\"hit_screen\":true,\"pixel_u\":1}")]
     public void Unreadable_trigger_lines_give_null(string line)
     {

@@ -50,6 +50,23 @@ public static class TestJson
     }
 }
 
+/// <summary>The journal of a migration interrupted after staging one file, as MigrationTransaction writes it.</summary>
+public static class Journal
+{
+    public static string Write(TalrafenWorkspace ws, string task, string relative, string source)
+    {
+        var target = ws.PathFor(relative);
+        var path = new MigrationTransaction(ws).JournalPath;
+        File.WriteAllText(path, new JsonObject
+        {
+            ["taskId"] = task,
+            ["operations"] = new JsonArray(new JsonObject { ["relative"] = relative, ["source"] = source,
+                ["beforeHash"] = File.Exists(target) ? MigrationTransaction.Hash(target) : null, ["afterHash"] = MigrationTransaction.Hash(source) })
+        }.ToJsonString());
+        return path;
+    }
+}
+
 /// <summary>A manifest-1 release of a managed module, as a folder or a zip.</summary>
 public static class Release
 {

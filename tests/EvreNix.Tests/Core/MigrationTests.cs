@@ -21,15 +21,7 @@ public class MigrationTests : TempTest
         File.WriteAllText(_ws.PathFor(Target), "old");
     }
 
-    private void WriteJournal(string task) => File.WriteAllText(_tx.JournalPath, new JsonObject
-    {
-        ["taskId"] = task,
-        ["operations"] = new JsonArray(new JsonObject
-        {
-            ["relative"] = Target, ["source"] = Path.Combine(_candidate, Target),
-            ["beforeHash"] = MigrationTransaction.Hash(_ws.PathFor(Target)), ["afterHash"] = MigrationTransaction.Hash(Path.Combine(_candidate, Target))
-        })
-    }.ToJsonString());
+    private void WriteJournal(string task) => Journal.Write(_ws, task, Target, Path.Combine(_candidate, Target));
 
     [Fact]
     public void Journaled_migration_is_committed()

@@ -27,6 +27,8 @@ public sealed class WindowsManagerServiceTests(ManagerFixture f) : IClassFixture
         Assert.True(state.Running);
         Assert.False(state.CanEdit);
         Assert.All(state.Modules, x => Assert.False(Exited(x.Pid!.Value)));
+        await m.CloseModuleAsync("App_3");
+        Assert.Equal("—", m.GetState().UnityState);
     }
 
     [Fact]
@@ -89,6 +91,25 @@ public sealed class WindowsManagerServiceTests(ManagerFixture f) : IClassFixture
         var m = f.Manager(data, autostart: true);
         await Until(() => AllRunning(m), 25);
         Assert.True(m.GetState().Running);
+    }
+
+    [Fact]
+    public async Task DisposeEndsTheFixturesWithoutWaitingOnTheCallersContext()
+    {
+        var m = f.Configured();
+        await m.StartModuleAsync("App_1");
+        var (pid, clock, context) = (Module(m, "App_1").Pid!.Value, Stopwatch.StartNew(), SynchronizationContext.Current);
+        // Like the UI thread the host disposes on: nothing posted to it runs during the call.
+        SynchronizationContext.SetSynchronizationContext(new Stalled());
+        try { m.Dispose(); }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
+        Assert.True(Exited(pid));
+        Assert.InRange(clock.Elapsed.TotalSeconds, 0, 5);
+    }
+
+    private sealed class Stalled : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
     }
 
     [Fact]

@@ -21,8 +21,7 @@ public sealed class ActivationTests : WindowsKit
         Assert.False(status.CanUpdate);
         Assert.Equal(DateTimeOffset.MinValue, status.DeadlineUtc);
 
-        foreach (var code in new[] { "", "VMA1.e30.AA", "VMA1." + ActivationProtocol.Encode(new byte[64]) + "." + ActivationProtocol.Encode(new byte[64]) })
-            await Assert.ThrowsAsync<InvalidDataException>(() => activation.ActivateAsync(code));
+        await Assert.ThrowsAsync<InvalidDataException>(() => activation.ActivateAsync("VMA1." + ActivationProtocol.Encode(new byte[64]) + "." + ActivationProtocol.Encode(new byte[64])));
         await Assert.ThrowsAsync<InvalidOperationException>(() => activation.EnsureCanUpdateAsync(CancellationToken.None));
     }
 

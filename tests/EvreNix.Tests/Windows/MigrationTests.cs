@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using EvreNix.Core.Workspace;
+using EvreNix.Tests.Core;
 using EvreNix.Windows;
 using Xunit;
 
@@ -65,11 +66,7 @@ public sealed class MigrationTests : WindowsKit
         var id = Guid.NewGuid().ToString("N");
         const string relative = "config/BallMachine/config.json";
         var candidate = Write(Path.Combine(workspace.PathFor("staging", id, "candidate"), relative), """{"Port":6000}""");
-        var journal = Write(new MigrationTransaction(workspace).JournalPath, new JsonObject
-        {
-            ["taskId"] = id,
-            ["operations"] = new JsonArray(new JsonObject { ["relative"] = relative, ["source"] = candidate, ["beforeHash"] = null, ["afterHash"] = MigrationTransaction.Hash(candidate) })
-        }.ToJsonString());
+        var journal = Journal.Write(workspace, id, relative, candidate);
         var import = new LegacyMigrationCoordinator(workspace);
         // Not while an import holds the lock.
         using (new FileStream(workspace.PathFor("transactions", "legacy-import.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))

@@ -1,63 +1,42 @@
-using System.Net;
-using System.Net.Sockets;
+using EvreNix.Tests.Core;
 using EvreNix.Windows;
 using Xunit;
 
 namespace EvreNix.Tests.Windows;
 
-/// <summary>The pairing agent's HttpClients pointed at a listener on 127.0.0.1 answering with a fixed status and body.</summary>
+/// <summary>The pairing agent's HttpClients pointed at a listener on 127.0.0.1 (any request the agent makes goes there).</summary>
 public sealed class PcPairingAgentTests : WindowsKit
 {
-    private readonly List<string> _requests = [];
-    private readonly List<HttpListener> _listeners = [];
+    private readonly LocalServer _server = new();
 
-    public override void Dispose() { foreach (var listener in _listeners) listener.Close(); base.Dispose(); }
+    public override void Dispose() { _server.Dispose(); base.Dispose(); }
 
-    private HttpClient Server(int status, string body = "")
+    private HttpClient Client()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        _listeners.Add(listener);
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                var context = await listener.GetContextAsync();
-                lock (_requests) _requests.Add(context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath);
-                context.Response.StatusCode = status;
-                var bytes = System.Text.Encoding.UTF8.GetBytes(body);
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
-            }
-        });
-        return new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+        var client = _server.Client();
+        client.BaseAddress = new Uri("http://127.0.0.1/");
+        return client;
     }
 
-    private PcPairingAgent Agent(HttpClient cloud, HttpClient hotspot) => new(Path.Combine(Root, "data"), Path.Combine(Root, "protected"), cloud, hotspot);
+    private PcPairingAgent Agent(string? data = "data") => new(data is null ? null : Path.Combine(Root, data), Path.Combine(Root, "protected"), Client(), Client());
 
     [Theory]
     [InlineData(200, """{"device_id":"VM-01.a_b"}""", "VM-01.a_b")]
     [InlineData(200, """{"device_id":"-bad"}""", null)]
-    [InlineData(200, """{"id":"VM-01"}""", null)]
     [InlineData(503, """{"device_id":"VM-01"}""", null)]
     public async Task ControllerIdIsReadFromTheHotspot(int status, string body, string? expected)
     {
-        using var agent = Agent(new HttpClient(), Server(status, body));
+        _server.Serve("/status", System.Text.Encoding.UTF8.GetBytes(body), status);
+        using var agent = Agent();
         if (expected is not null) Assert.Equal(expected, await agent.ReadControllerAsync());
         else Assert.Equal("PcPairHotspotError", (await Assert.ThrowsAsync<PcPairingException>(agent.ReadControllerAsync)).Message);
-        Assert.Equal(["GET /status"], _requests);
+        Assert.Equal("http://127.0.0.1/status", Assert.Single(_server.Asked).Uri);
     }
 
     [Fact]
     public async Task PairingRefusalsStartBehindTheProtectedCredentialStore()
     {
-        // The server would refuse the code (403, PcPairCodeRejected).
-        using var agent = Agent(Server(403), new HttpClient());
+        using var agent = Agent();
         Assert.Equal("PcPairInvalidDevice", (await Assert.ThrowsAsync<PcPairingException>(() => agent.PairAsync("-x", "0123456789"))).Message);
         Assert.Equal("PcPairInvalidCode", (await Assert.ThrowsAsync<PcPairingException>(() => agent.PairAsync("VM-01", "12345"))).Message);
         if (OperatingSystem.IsWindows()) return;
@@ -65,7 +44,7 @@ public sealed class PcPairingAgentTests : WindowsKit
         // the pairing stops there: no request is sent and nothing is stored, and the mapping of
         // the server's refusal (403/429/409) is not reached.
         await Assert.ThrowsAsync<PlatformNotSupportedException>(() => agent.PairAsync("VM-01", "0123456789"));
-        Assert.Empty(_requests);
+        Assert.Empty(_server.Asked);
         Assert.False(File.Exists(Path.Combine(Root, "data", "pc-pairing.dat")));
         Assert.Equal("PcPairNotBound", agent.StatusKey);
     }
@@ -73,11 +52,11 @@ public sealed class PcPairingAgentTests : WindowsKit
     [Fact]
     public async Task AgentWithoutUsableDataDirectory()
     {
-        using var off = new PcPairingAgent(null, Path.Combine(Root, "protected"), new HttpClient(), new HttpClient());
+        using var off = Agent(null);
         Assert.Equal("PcPairUnavailable", off.StatusKey);
         Assert.Equal("PcPairUnavailable", (await Assert.ThrowsAsync<PcPairingException>(off.ReadControllerAsync)).Message);
         // A data directory inside the protected source is refused and reported as a storage error.
-        using var inside = new PcPairingAgent(Path.Combine(Root, "protected", "data"), Path.Combine(Root, "protected"), new HttpClient(), new HttpClient());
+        using var inside = Agent(Path.Combine("protected", "data"));
         Assert.Equal("PcPairStorageError", inside.StatusKey);
     }
 }

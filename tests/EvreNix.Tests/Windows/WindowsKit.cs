@@ -1,14 +1,16 @@
 using System.Text.Json.Nodes;
 using EvreNix.Core.Workspace;
+using EvreNix.Tests.Core;
 
 namespace EvreNix.Tests.Windows;
 
 /// <summary>A temporary folder per test class, a Talrafen Ai workspace in it and releases of the stand-in module.</summary>
 public abstract class WindowsKit : IDisposable
 {
-    protected readonly string Root = Directory.CreateTempSubdirectory("evrenix-win-").FullName;
+    private readonly TempDir _tmp = new();
+    protected string Root => _tmp.Root;
 
-    public virtual void Dispose() { try { Directory.Delete(Root, true); } catch (IOException) { } }
+    public virtual void Dispose() => _tmp.Dispose();
 
     protected TalrafenWorkspace Workspace(string name = "Talrafen Ai")
     {

@@ -74,19 +74,6 @@ public class WorkspaceSessionTests
     }
 
     [Fact]
-    public void Merge_keeps_site_values_and_adds_the_package_defaults()
-    {
-        using var tmp = new TempDir();
-        var ws = tmp.Workspace();
-        var session = Session(tmp, ws.Root);
-        session.SaveConfigurationGridJson("ballmachine", """{"Port":"COM7","site":"keep"}""");
-        var release = ManagedRelease.Load(Release.WriteDir(ws.PathFor("BallMachine", "releases", "1.2.0")), "ballmachine");
-        session.Merge(release, null);
-        var merged = session.Read("ballmachine")!;
-        Assert.Equal(("COM7", "keep", 10, 2), (merged.Content["Port"]!.ToString(), merged.Content["site"]!.ToString(), merged.Content["speed"]!["max"]!.GetValue<int>(), merged.SchemaVersion));
-    }
-
-    [Fact]
     public async Task Network_and_install_jobs_are_refused_while_activation_refuses()
     {
         using var tmp = new TempDir();

@@ -282,7 +282,7 @@ public sealed partial class WindowsManagerService : IManagerService
                     if (!_running || app.ManuallyClosed || app.ClosingIndividually || string.IsNullOrWhiteSpace(app.ExePath)) continue;
                     if (app.ProcessRef is null)
                     {
-                        app.CurrentStatus = "Restarting";
+                        app.CurrentStatus ??= "Restarting";
                         if (now >= app.NextRecoveryAttemptUtc) Launch(app);
                     }
                     else if (app.LastHeartbeatRaw != 0 && now - new DateTime(app.LastHeartbeatRaw, DateTimeKind.Utc) > HeartbeatTimeout && !app.StopUnconfirmed)
@@ -299,12 +299,13 @@ public sealed partial class WindowsManagerService : IManagerService
     }
 
     /// <summary>Must be called with _gate held.</summary>
-    private static void Stopped(AppConfig app, string? status)
+    private void Stopped(AppConfig app, string? status)
     {
         app.ProcessRef = null;
         app.StopUnconfirmed = false;
         app.CurrentStatus = status!;
         app.CurrentMemory = null!;
+        if (app == _apps[2]) _unityState = "—";
     }
 
     private static bool Alive(AppConfig app)
@@ -532,6 +533,7 @@ public sealed partial class WindowsManagerService : IManagerService
         _projector.Cancel();
         if (_mode == RuntimeMode.Live) StopPowerNotifications();
         // Live modules keep running without the manager; isolated fixtures end with it.
-        if (_mode == RuntimeMode.Isolated) Task.WhenAll(processes.Select(EndAsync)).Wait(TimeSpan.FromSeconds(10));
+        // Off the caller's context: the host disposes on the UI thread, which this wait blocks.
+        if (_mode == RuntimeMode.Isolated) Task.Run(() => Task.WhenAll(processes.Select(EndAsync))).Wait(TimeSpan.FromSeconds(10));
     }
 }
