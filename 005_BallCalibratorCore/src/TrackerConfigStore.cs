@@ -27,12 +27,18 @@ public abstract class TrackerConfigStore
         return new StandaloneConfigStore(Arg(args, "--config") ?? Path.Combine(AppContext.BaseDirectory, "balltracker_config.json"));
     }
 
-    private static string? Arg(string[] args, string key)
+    /// <summary>
+    /// Accepts both "--key value" and "--key=value", case-insensitive, and returns the first
+    /// match. A bare key at the end of args with no value is skipped.
+    /// </summary>
+    public static string? Arg(string[] args, string key)
     {
         for (int i = 0; i < args.Length; i++)
         {
-            if (args[i].Equals(key, StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length) return args[i + 1];
-            if (args[i].StartsWith(key + "=", StringComparison.OrdinalIgnoreCase)) return args[i][(key.Length + 1)..];
+            if (args[i].Equals(key, StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
+                return args[i + 1];
+            if (args[i].StartsWith(key + "=", StringComparison.OrdinalIgnoreCase))
+                return args[i][(key.Length + 1)..];
         }
         return null;
     }

@@ -57,7 +57,7 @@ namespace BallCalibrator.App
                 return;
             }
             int monitor = 0;
-            var monitorArg = Arg(args, "--monitor");
+            var monitorArg = TrackerConfigStore.Arg(args, "--monitor");
             // A missing or non-numeric --monitor value leaves monitor 0.
             if (monitorArg != null && int.TryParse(monitorArg, out var m)) monitor = m;
             var demo = args.Any(a => a.Equals("--demo", StringComparison.OrdinalIgnoreCase));
@@ -70,22 +70,6 @@ namespace BallCalibrator.App
         {
             _single?.Dispose();
             base.OnExit(e);
-        }
-
-        /// <summary>
-        /// Accepts both "--key value" and "--key=value", case-insensitive, and returns the first
-        /// match. A bare key at the end of args with no value is skipped.
-        /// </summary>
-        private static string? Arg(string[] args, string key)
-        {
-            for (int i = 0; i < args.Length; i++)
-            {
-                if (args[i].Equals(key, StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
-                    return args[i + 1];
-                if (args[i].StartsWith(key + "=", StringComparison.OrdinalIgnoreCase))
-                    return args[i][(key.Length + 1)..];
-            }
-            return null;
         }
     }
 

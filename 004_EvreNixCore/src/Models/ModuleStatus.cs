@@ -1,4 +1,4 @@
 namespace EvreNix.Core.Models;
 
 /// <summary>The state a module card shows.</summary>
-public enum ModuleStatus { Configured, Running, Error, Online }
+public enum ModuleStatus { Configured, Running, Error }

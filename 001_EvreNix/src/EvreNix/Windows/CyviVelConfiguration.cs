@@ -37,8 +37,7 @@ public static class CyviVelConfiguration
         var legacy = StrictJson.Object(File.ReadAllText(Path.Combine(directory, "config.json")));
         // External program flags are forced off so an imported config never starts the ball
         // machine or camera on its own.
-        foreach (var item in new[] { "enableBallMachine", "autoStartBallMachine", "enableCamera", "autoStartCamera" })
-            if (legacy["externalPrograms"] is JsonObject programs) programs[item] = false;
+        DisableExternalPrograms(legacy);
         var fruitPath = Path.Combine(directory, "fruit_pack_config.json");
         if (File.Exists(fruitPath))
         {
@@ -164,6 +163,12 @@ public static class CyviVelConfiguration
                 pending.Enqueue(child);
             }
         }
+    }
+
+    internal static void DisableExternalPrograms(JsonObject legacy)
+    {
+        foreach (var item in new[] { "enableBallMachine", "autoStartBallMachine", "enableCamera", "autoStartCamera" })
+            if (legacy["externalPrograms"] is JsonObject programs) programs[item] = false;
     }
 
     internal static void CopyFile(string source, string target, bool replace = false)

@@ -32,9 +32,7 @@ public static class LegacyParameterMigration
             // Port is the one known alias, normalised as the configuration store does it; other
             // spellings are left for the migration report.
             ConfigurationStore.NormalizeKnownNames(module.ModuleId, legacy);
-            // CyviVel's import forces these off, so an imported config never starts them itself.
-            if (module.ModuleId == "cyvivel" && legacy["externalPrograms"] is JsonObject programs)
-                foreach (var item in new[] { "enableBallMachine", "autoStartBallMachine", "enableCamera", "autoStartCamera" }) programs[item] = false;
+            if (module.ModuleId == "cyvivel") CyviVelConfiguration.DisableExternalPrograms(legacy);
             foreach (var pair in legacy)
                 if (!result.ContainsKey(pair.Key)) result[pair.Key] = pair.Value?.DeepClone();
         }

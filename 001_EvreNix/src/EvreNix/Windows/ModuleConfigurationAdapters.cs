@@ -107,16 +107,13 @@ public static class ModuleConfigurationAdapters
             RedirectStandardOutput = true,
             RedirectStandardError = true
         };
-        foreach (var value in new[] { command, "--talrafen-root", workspace.Root, "--module-id", release.ModuleId, "--config-mode", "managed" })
-        {
-            info.ArgumentList.Add(value);
-        }
+        info.ArgumentList.Add(command);
+        AddManagedArguments(info, workspace, release.ModuleId);
         if (!string.IsNullOrWhiteSpace(source))
         {
             info.ArgumentList.Add("--migration-source");
             info.ArgumentList.Add(source);
         }
-        info.Environment["TALRAFEN_AI_ROOT"] = workspace.Root;
         using var process = Process.Start(info) ?? throw new IOException($"无法启动 {Name(release)} 配置检查。");
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
@@ -141,6 +138,16 @@ public static class ModuleConfigurationAdapters
             throw new InvalidDataException($"{Name(release)} 配置报告版本不一致。");
         }
         return obj;
+    }
+
+    /// <summary>The root, module id and managed mode a workspace release is started with.</summary>
+    internal static void AddManagedArguments(ProcessStartInfo info, TalrafenWorkspace workspace, string moduleId)
+    {
+        foreach (var value in new[] { "--talrafen-root", workspace.Root, "--module-id", moduleId, "--config-mode", "managed" })
+        {
+            info.ArgumentList.Add(value);
+        }
+        info.Environment["TALRAFEN_AI_ROOT"] = workspace.Root;
     }
 
     private static string Name(ManagedRelease release) => TalrafenWorkspace.Module(release.ModuleId).DirectoryName;

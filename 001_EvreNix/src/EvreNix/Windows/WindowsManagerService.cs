@@ -224,10 +224,8 @@ public sealed partial class WindowsManagerService : IManagerService
                 // Workspace releases start the way the configuration adapters call them, and the
                 // startup verifier adds the launch id its report has to carry.
                 NativeRuntimeBootstrap.EnsureForRelease(release);
-                foreach (var value in new[] { "--talrafen-root", _workspace!.Root, "--module-id", release.ModuleId, "--config-mode", "managed" })
-                    info.ArgumentList.Add(value);
-                info.Environment["TALRAFEN_AI_ROOT"] = _workspace.Root;
-                ManagedStartupVerifier.Register(_workspace, release, info);
+                ModuleConfigurationAdapters.AddManagedArguments(info, _workspace!, release.ModuleId);
+                ManagedStartupVerifier.Register(_workspace!, release, info);
                 _versions[app.AppId] = release.Version;
             }
             var process = Process.Start(info) ?? throw new IOException("进程未能启动。");
