@@ -7,9 +7,9 @@ using EvreNix.Windows;
 namespace EvreNix.Tests.Manager;
 
 /// <summary>
-/// Places the stand-in module (stubs/EvreNix.TestApp, built with this project) where the program's
-/// own smoke check looks for it, runtime/fixtures/{tracker,machine,unity}/EvreNix.TestApp.exe, and
-/// creates isolated managers that are disposed, with their fixture processes, at the end.
+/// Finds the stand-in module where its build placed it for the program's own checks,
+/// runtime/fixtures/{tracker,machine,unity}/EvreNix.TestApp.exe and runtime/fixtures/packages/TestApp-Contract.zip,
+/// and creates isolated managers that are disposed, with their fixture processes, at the end.
 /// </summary>
 public sealed class ManagerFixture : IDisposable
 {
@@ -20,7 +20,6 @@ public sealed class ManagerFixture : IDisposable
     {
         Root = Locate();
         Scratch = Path.Combine(Fixtures, "manager-tests", Guid.NewGuid().ToString("N"));
-        foreach (var module in new[] { "tracker", "machine", "unity" }) Install(Path.Combine(Fixtures, module));
     }
 
     public string Root { get; }
@@ -28,19 +27,8 @@ public sealed class ManagerFixture : IDisposable
     public string Scratch { get; }
     public string Exe(string module) => Path.Combine(Fixtures, module, "EvreNix.TestApp.exe");
 
-    /// <summary>Copies the stub's apphost as EvreNix.TestApp.exe beside its dll, runtimeconfig and deps.</summary>
-    public void Install(string directory)
-    {
-        Directory.CreateDirectory(directory);
-        var apphost = OperatingSystem.IsWindows() ? "EvreNix.TestApp.exe" : "EvreNix.TestApp";
-        foreach (var (from, to) in new[] { (apphost, "EvreNix.TestApp.exe"), ("EvreNix.TestApp.dll", null), ("EvreNix.TestApp.runtimeconfig.json", null), ("EvreNix.TestApp.deps.json", null) })
-        {
-            var source = Path.Combine(AppContext.BaseDirectory, from);
-            var target = Path.Combine(directory, to ?? from);
-            // An unchanged file is left alone: it may be running for another check.
-            if (!File.Exists(target) || !File.ReadAllBytes(target).AsSpan().SequenceEqual(File.ReadAllBytes(source))) File.Copy(source, target, true);
-        }
-    }
+    /// <summary>The stand-in's contract package: its files with a BallTracker manifest, defaults and schema.</summary>
+    public static string Package => Path.Combine(Locate(), "runtime", "fixtures", "packages", "TestApp-Contract.zip");
 
     public string NewDirectory() => Directory.CreateDirectory(Path.Combine(Scratch, Guid.NewGuid().ToString("N"))).FullName;
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Text.Json.Nodes;
 using EvreNix.Core.Models;
 using EvreNix.Core.Workspace;
@@ -155,17 +156,6 @@ public sealed class WindowsManagerServiceTests(ManagerFixture f) : IClassFixture
     }
 
     [Fact]
-    public void ImportAcceptsTheLegacyBareArray()
-    {
-        var m = f.Manager();
-        var source = Path.Combine(f.NewDirectory(), "legacy.json");
-        File.WriteAllText(source, new JsonArray(new JsonObject { ["Id"] = "App_2", ["Name"] = "Machine", ["ExecutablePath"] = f.Exe("machine") }).ToJsonString());
-        m.ImportConfiguration(source);
-        Assert.Equal(3, m.GetState().Modules.Count);
-        Assert.True(Module(m, "App_2") is { Name: "Machine" } x && x.ExecutablePath == f.Exe("machine"));
-    }
-
-    [Fact]
     public void ImportOfItsOwnFileIsAReload()
     {
         var data = f.NewDirectory();
@@ -254,16 +244,11 @@ public sealed class WindowsManagerServiceTests(ManagerFixture f) : IClassFixture
     {
         var workspace = new TalrafenWorkspace(Path.Combine(f.NewDirectory(), "Talrafen Ai"), ProtectedSource);
         workspace.Initialize();
-        var directory = workspace.PathFor("BallTracker", "releases", "1.0.0");
-        f.Install(directory);
-        File.WriteAllText(Path.Combine(directory, "defaults.json"), """{"camera":{"index":0}}""");
-        File.WriteAllText(Path.Combine(directory, "schema.json"), """{"type":"object"}""");
-        File.WriteAllText(Path.Combine(directory, "module.manifest.json"), """
-            {"contractVersion":1,"moduleId":"balltracker","directoryName":"BallTracker","legacyHeartbeatAppId":"App_1","version":"1.0.0",
-             "minimumManagerVersion":"1.0.0","entryPoint":"EvreNix.TestApp.exe","startupReport":true,
-             "configuration":{"applyMode":"restart","writeMode":"managerOwned","mergePolicy":"addMissingObjectPropertiesKeepExistingArrays",
-              "schemaVersion":1,"readableSchemaVersions":{"min":1,"max":1},"defaultsPath":"defaults.json","schemaPath":"schema.json"}}
-            """);
+        var directory = workspace.PathFor("BallTracker", "releases", "1.6.0");
+        ZipFile.ExtractToDirectory(Package, directory);
+        var manifest = JsonNode.Parse(File.ReadAllText(Path.Combine(directory, "module.manifest.json")))!;
+        manifest["startupReport"] = true;
+        File.WriteAllText(Path.Combine(directory, "module.manifest.json"), manifest.ToJsonString());
         new ConfigurationStore(workspace).Save("balltracker", StrictJson.Object("""{"camera":{"index":2}}"""), 0, 1);
         var release = ManagedRelease.Load(directory, "balltracker");
         var m = f.Manager(talrafenRoot: workspace.Root);
@@ -276,7 +261,9 @@ public sealed class WindowsManagerServiceTests(ManagerFixture f) : IClassFixture
             id => m.GetState().Modules.Single(x => x.Id == TalrafenWorkspace.Module(id).LegacyId).Pid, CancellationToken.None, TimeSpan.FromSeconds(10));
         var context = JsonNode.Parse(File.ReadAllText(workspace.PathFor("data", "BallTracker", "fixture-context.json")))!;
         Assert.Equal(2, context["CameraIndex"]!.GetValue<int>());
-        Assert.Equal("1.0.0", Module(m, "App_1").Version);
+        Assert.Equal("1.6.0", Module(m, "App_1").Version);
+        m.SetExecutable("App_1", f.Exe("tracker"));
+        Assert.Equal("—", Module(m, "App_1").Version);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text.Json.Nodes;
 using EvreNix.Core.Workspace;
 using EvreNix.Tests.Core;
@@ -27,18 +28,15 @@ public abstract class WindowsKit : IDisposable
     }
 
     /// <summary>
-    /// Installs a release whose entry point is the stand-in module (stubs/EvreNix.TestApp, copied
-    /// into the test output by its project reference): its apphost renamed to EvreNix.TestApp.exe.
+    /// Installs a release whose entry point is the stand-in module, from the contract package its build
+    /// places (stubs/EvreNix.TestApp), with this release's manifest, defaults and schema.
     /// </summary>
     protected static ManagedRelease Release(TalrafenWorkspace workspace, string moduleId, string? adapter = null, JsonObject? defaults = null,
         int lifecycle = 1, bool startupReport = false, string? variant = null, string version = "2.0.0", string mainFile = "config.json")
     {
         var module = TalrafenWorkspace.Module(moduleId);
         var directory = workspace.PathFor(module.DirectoryName, "releases", version);
-        Directory.CreateDirectory(directory);
-        foreach (var file in new[] { "EvreNix.TestApp.dll", "EvreNix.TestApp.runtimeconfig.json", "EvreNix.TestApp.deps.json" })
-            File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(directory, file));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "EvreNix.TestApp.exe" : "EvreNix.TestApp"), Path.Combine(directory, "EvreNix.TestApp.exe"));
+        ZipFile.ExtractToDirectory(Manager.ManagerFixture.Package, directory);
         Write(Path.Combine(directory, "defaults.json"), (defaults ?? new JsonObject { ["camera"] = new JsonObject { ["fps"] = 60 } }).ToJsonString());
         Write(Path.Combine(directory, "schema.json"), """{"type":"object"}""");
         Write(Path.Combine(directory, "module.manifest.json"), new JsonObject

@@ -45,13 +45,17 @@ public class UpdateJobTests
     }
 
     [Fact]
-    public async Task Product_check_fixture_serves_the_catalogue_address_the_program_asks_for()
+    public async Task Product_check_fixture_serves_the_catalogue_and_packages_that_install()
     {
         using var tmp = new TempDir();
-        Release.Zip(tmp.Sub("fixtures", "packages", "TestApp-Contract.zip"), Release.Files());
         var create = typeof(EvreNix.Wpf.Services.WorkspaceSession).Assembly.GetType("EvreNix.Wpf.Services.ProductFlowValidation")!
             .GetMethod("CreateHttp", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
-        var catalog = await new ProductCatalogService((HttpClient)create.Invoke(null, [tmp.Sub("fixtures")])!).ReadAsync("stable");
+        var http = (HttpClient)create.Invoke(null, [Path.GetDirectoryName(Path.GetDirectoryName(Manager.ManagerFixture.Package))])!;
+        var catalog = await new ProductCatalogService(http).ReadAsync("stable");
         Assert.Equal(["pro", "smart"], catalog.Products.Select(p => p.Id));
+        var ws = tmp.Workspace();
+        var package = catalog.Latest("pro", "cyvivel")!;
+        var release = await new ManagedPackageInstaller(ws).InstallAsync("cyvivel", await new PackageDownloadService(http, ws).DownloadAsync(package.Download), package.Download);
+        Assert.True(File.Exists(release.EntryPoint));
     }
 }

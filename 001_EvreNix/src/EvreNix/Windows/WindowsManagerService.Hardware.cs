@@ -73,14 +73,14 @@ public sealed partial class WindowsManagerService
         Log("Unity brought to the front after projector ON.");
     }
 
-    private static void SetRunEntry(bool enabled)
+    /// <summary>The entry brings the manager back at logon as it runs now: live, on the same root.</summary>
+    private void SetRunEntry(bool enabled)
     {
         using var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-        if (enabled) key.SetValue("EvreNix_OTA", $"\"{Environment.ProcessPath}\" --autostart");
+        var root = _workspace is null ? "" : $" --talrafen-root \"{_workspace.Root}\"";
+        if (enabled) key.SetValue("EvreNix_OTA", $"\"{Environment.ProcessPath}\" --live{root} --autostart");
         else key.DeleteValue("EvreNix_OTA", false);
     }
-
-    // ── Dialogs ───────────────────────────────────────────────────────────
 
     private List<(string, string)> Files(string id) => GetConfigurationFiles(id).Select(f => (f.Label, f.Path)).ToList();
 
@@ -102,8 +102,6 @@ public sealed partial class WindowsManagerService
     {
         public IntPtr Handle => handle;
     }
-
-    // ── Display wake and sleep (live) ─────────────────────────────────────
 
     private void StartPowerNotifications(Action<bool>? observeSleep)
     {
@@ -166,28 +164,31 @@ public sealed partial class WindowsManagerService
 
 /// <summary>
 /// Isolated stand-in for the serial projector: answers like the device (standby → warming → on,
-/// on → cooling → standby) without a port, and logs each line tagged [隔离串口].
+/// on → cooling → standby) without a port, and logs each command, and each read whose answer
+/// changed, tagged [隔离串口].
 /// </summary>
 internal sealed class IsolatedProjectorTransport(Action<string> log) : IProjectorTransport
 {
+    private readonly object _gate = new();
     private string _code = "80";
+    private string? _read;
     private int _steps;
 
     public bool WaitForPort(ProjectorConfig config, Action<string> log, CancellationToken token) => true;
 
     public string ReadPowerCode(ProjectorConfig config)
     {
-        lock (this)
+        lock (_gate)
         {
             if (_steps > 0 && --_steps == 0) _code = _code == "40" ? "00" : "80";
-            log($"[隔离串口] {config.PortName} RX CR0 {_code}");
-            return _code;
+            if (_code != _read) log($"[隔离串口] {config.PortName} RX CR0 {_code}");
+            return _read = _code;
         }
     }
 
     public void Send(ProjectorConfig config, string command, string action, Action<string> log)
     {
-        lock (this)
+        lock (_gate)
         {
             if (command == "C00" && _code is "80" or "81" or "04") (_code, _steps) = ("40", 2);
             else if (command == "C01" && _code is "00" or "40") (_code, _steps) = ("20", 2);
@@ -197,7 +198,7 @@ internal sealed class IsolatedProjectorTransport(Action<string> log) : IProjecto
 
     public ProjectorProbeResult Probe(string portName)
     {
-        lock (this)
+        lock (_gate)
         {
             log($"[隔离串口] Probe {portName} 9600 8N2 CR0 {_code}");
             return new ProjectorProbeResult

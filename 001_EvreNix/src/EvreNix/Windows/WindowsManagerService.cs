@@ -116,8 +116,6 @@ public sealed partial class WindowsManagerService : IManagerService
         }
     }
 
-    // ── Lifecycle ─────────────────────────────────────────────────────────
-
     public async Task StartAsync()
     {
         lock (_gate)
@@ -336,8 +334,6 @@ public sealed partial class WindowsManagerService : IManagerService
         _apps.SingleOrDefault(app => string.Equals(app.AppId, moduleId, StringComparison.OrdinalIgnoreCase))
         ?? throw new ArgumentException("未知模块 ID：" + moduleId);
 
-    // ── Pipes ─────────────────────────────────────────────────────────────
-
     /// <summary>Accepts any number of modules on one pipe name; each sends one message per line.</summary>
     private async Task ListenAsync(string name, Action<string> onLine)
     {
@@ -392,8 +388,6 @@ public sealed partial class WindowsManagerService : IManagerService
         }
     }
 
-    // ── Configuration ─────────────────────────────────────────────────────
-
     private void Load()
     {
         var document = _workspace is null
@@ -414,6 +408,8 @@ public sealed partial class WindowsManagerService : IManagerService
             foreach (var app in _apps)
             {
                 var row = config.Apps.FirstOrDefault(r => r.AppId == app.AppId);
+                // A version belongs to the executable it was launched from.
+                if ((row?.ExePath ?? "") != app.ExePath) _versions.Remove(app.AppId);
                 app.ExePath = row?.ExePath ?? "";
                 if (!string.IsNullOrWhiteSpace(row?.FriendlyName)) app.FriendlyName = row.FriendlyName;
             }
@@ -477,18 +473,11 @@ public sealed partial class WindowsManagerService : IManagerService
             return;
         }
         var imported = LegacyInstallDetector.ReadManager(path);
-        // The old manager wrote a bare array of {Id, Name, ExecutablePath}.
-        foreach (var row in (imported["Apps"] as JsonArray ?? []).OfType<JsonObject>())
-            foreach (var (from, to) in new[] { ("Id", "AppId"), ("Name", "FriendlyName"), ("ExecutablePath", "ExePath") })
-                if (!row.ContainsKey(to) && row.TryGetPropertyValue(from, out var value))
-                {
-                    row.Remove(from);
-                    row[to] = value;
-                }
         // A copy never turns on start with Windows.
         imported["AutoStartWithWindows"] = false;
         _document = imported;
         Save();
+        if (_mode == RuntimeMode.Live) SetRunEntry(false);
         Log("Configuration imported from " + path + ".");
     }
 
