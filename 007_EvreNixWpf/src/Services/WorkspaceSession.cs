@@ -20,6 +20,8 @@ public sealed class WorkspaceSession : IWorkspaceSession
     private readonly HttpClient _http;
     private readonly IUpdateActivationService _activation;
     private readonly JsonObject _preferences;
+    // The revision each configuration was handed out at, which its save must still find.
+    private readonly Dictionary<string, long> _readRevisions = new();
 
     public WorkspaceSession(string preferencesPath, string? talrafenRoot, string protectedSource, string? fixtures, HttpClient? http, IUpdateActivationService activation)
     {
@@ -93,27 +95,23 @@ public sealed class WorkspaceSession : IWorkspaceSession
     }
 
     /// <summary>
-    /// Releases with a configuration adapter prepare through it; the others add the release's
-    /// missing defaults to the central configuration and switch to its main file name.
+    /// Every release prepares through the configuration adapters, which merge a release without
+    /// an adapter and record the factory origin of a fresh install.
     /// </summary>
-    public void Merge(ManagedRelease release, string? previousExecutable)
+    public void Merge(ManagedRelease release, string? previousExecutable) =>
+        ModuleConfigurationAdapters.Prepare(Workspace(), release, previousExecutable);
+
+    public ConfigSnapshot? Read(string id)
     {
-        var workspace = Workspace();
-        if (ModuleConfigurationAdapters.RequiresPreparation(release))
-        {
-            ModuleConfigurationAdapters.Prepare(workspace, release, previousExecutable);
-            return;
-        }
-        var store = new ConfigurationStore(workspace);
-        store.Merge(release.ModuleId, release.Defaults, release.Schema, release.SchemaVersion);
-        store.UseMainFile(release.ModuleId, release.MainFileName);
+        var snapshot = new ConfigurationStore(Workspace()).Read(id);
+        _readRevisions[id] = snapshot?.Revision ?? 0;
+        return snapshot;
     }
 
-    public ConfigSnapshot? Read(string id) => new ConfigurationStore(Workspace()).Read(id);
-
     /// <summary>
-    /// Saves edited JSON over the current revision; the active release's schema, when there is
-    /// one, validates it and sets the schema version of a first save.
+    /// Saves edited JSON over the revision it was read at, so the store refuses it once another
+    /// save came between; the active release's schema, when there is one, validates it and sets
+    /// the schema version of a first save.
     /// </summary>
     public void SaveConfigurationGridJson(string id, string json)
     {
@@ -121,7 +119,7 @@ public sealed class WorkspaceSession : IWorkspaceSession
         var store = new ConfigurationStore(workspace);
         var snapshot = store.Read(id);
         var release = ManagedRelease.Active(workspace, id);
-        store.Save(id, StrictJson.Object(json), snapshot?.Revision ?? 0, snapshot?.SchemaVersion ?? release?.SchemaVersion ?? 1, release?.Schema);
+        _readRevisions[id] = store.Save(id, StrictJson.Object(json), _readRevisions.GetValueOrDefault(id), snapshot?.SchemaVersion ?? release?.SchemaVersion ?? 1, release?.Schema).Revision;
     }
 
     private TalrafenWorkspace Workspace() => Active ?? throw new InvalidOperationException("请先在 Settings 建立 Talrafen Ai 资料夹，并重启管理器启用。");

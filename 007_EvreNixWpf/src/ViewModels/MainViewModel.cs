@@ -183,21 +183,18 @@ public partial class MainViewModel : ObservableObject, IDisposable {
         catch (UnauthorizedAccessException) { return null; }
     }
 
-    private async Task CalibrateTrackerCoreAsync()
-    {
+    private async Task CalibrateTrackerCoreAsync() {
         var executable = FindCalibrator();
         var (arguments, config) = CalibratorTarget();
         var info = new System.Diagnostics.ProcessStartInfo(executable) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(executable)! };
         foreach (var argument in arguments) info.ArgumentList.Add(argument);
         using var process = System.Diagnostics.Process.Start(info) ?? throw new InvalidOperationException("BallCalibrator 未能启动。");
         _manager.SetCalibratorProcess(process.Id);
-        try
-        {
+        try {
             // The calibrator saves while it stays open and then waits for BallTracker to come back,
             // so each change of the config file restarts the tracker until the calibrator exits.
             var hash = HashFile(config);
-            while (!process.HasExited)
-            {
+            while (!process.HasExited) {
                 await Task.Delay(1000);
                 var current = HashFile(config);
                 if (current is null || current == hash) continue;
@@ -211,8 +208,7 @@ public partial class MainViewModel : ObservableObject, IDisposable {
     }
 
     /// <summary>Activation callback: points the selected module at the new entry point and shows it.</summary>
-    private void RefreshExecutables(string path)
-    {
+    private void RefreshExecutables(string path) {
         _manager.SetExecutable(SelectedUpgradeModule!.Id, path);
         Executables.Clear();
         Executables.Add(path);

@@ -2,6 +2,7 @@ using EvreNix.Core.Activation;
 using EvreNix.Core.Workspace;
 using EvreNix.Tests.Core;
 using EvreNix.Updates;
+using EvreNix.Windows;
 using EvreNix.Wpf.Services;
 using Xunit;
 
@@ -71,6 +72,32 @@ public class WorkspaceSessionTests
         session.SaveConfigurationGridJson("ballmachine", """{"Port":"COM4"}""");
         var saved = session.Read("ballmachine")!;
         Assert.Equal(("COM4", 2L, 1), (saved.Content["Port"]!.ToString(), saved.Revision, saved.SchemaVersion));
+    }
+
+    [Fact]
+    public void A_save_is_refused_once_another_save_came_after_its_read()
+    {
+        using var tmp = new TempDir();
+        var ws = tmp.Workspace();
+        var session = Session(tmp, ws.Root);
+        var store = new ConfigurationStore(ws);
+        store.Save("ballmachine", TestJson.Obj("""{"speed":30}"""), 0, 1);
+        session.Read("ballmachine");
+        store.Save("ballmachine", TestJson.Obj("""{"speed":90}"""), 1, 1);   // the calibrator's save
+        Assert.Throws<InvalidOperationException>(() => session.SaveConfigurationGridJson("ballmachine", """{"speed":55}"""));
+        Assert.Equal(("90", 2L), (store.Read("ballmachine")!.Content["speed"]!.ToString(), store.Read("ballmachine")!.Revision));
+    }
+
+    [Fact]
+    public void A_fresh_release_without_an_adapter_leaves_the_legacy_values_to_the_migration()
+    {
+        using var tmp = new TempDir();
+        var ws = tmp.Workspace();
+        var release = ManagedRelease.Load(Release.WriteDir(ws.PathFor("BallTracker", "releases", "1.2.0"), Release.Manifest("balltracker")), "balltracker");
+        Session(tmp, ws.Root).Merge(release, null);
+        tmp.Write("""{"Port":"COM7"}""", "old", "balltracker_config.json");
+        var preview = LegacyParameterPreview.Build(ws, LegacyFolderScanner.Scan(tmp.Sub("old"), "balltracker"), new Dictionary<string, ManagedRelease> { ["balltracker"] = release });
+        Assert.Contains("/Port = \"COM7\"", preview);
     }
 
     [Fact]
