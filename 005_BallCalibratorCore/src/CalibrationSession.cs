@@ -75,11 +75,11 @@ public sealed class CalibrationSession
         Changed?.Invoke();
     }
 
-    /// <summary>从 Edited 出发求解勾选的参数，结果成为新的 Edited（可撤销）。</summary>
+    /// <summary>从 Edited 出发求解勾选的参数，结果成为新的 Edited（有变化时可撤销）。</summary>
     public SolveResult Solve(IReadOnlyList<GeometryParam> free)
     {
         var result = Calibration.Solve(_shots, Edited, free);
-        SetEdited(result.Geometry, pushUndo: true);
+        SetEdited(result.Geometry, pushUndo: result.Geometry != Edited);
         return result;
     }
 

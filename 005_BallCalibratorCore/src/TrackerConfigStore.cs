@@ -94,8 +94,11 @@ public sealed class StandaloneConfigStore(string path) : TrackerConfigStore
         // 载入后文件被改过（其他程序或手工编辑）时不覆盖
         if (File.ReadAllText(ConfigPath, System.Text.Encoding.UTF8) != loaded.OriginalText)
             return new ConfigSaveResult(false, "配置文件在载入后已被修改，未保存。请重新载入后再调整。");
-        var backup = ConfigPath + "." + DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".bak";
-        File.Copy(ConfigPath, backup, true);
+        var stamp = ConfigPath + "." + DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
+        var backup = stamp + ".bak";
+        // 同一秒内再次保存时加序号，不覆盖前一个备份
+        for (int n = 2; File.Exists(backup); n++) backup = $"{stamp}-{n}.bak";
+        File.Copy(ConfigPath, backup);
         TalrafenWorkspace.AtomicWrite(ConfigPath, TrackerConfigDocument.Serialize(root));
         return new ConfigSaveResult(true, $"已保存到 {ConfigPath}\n原文件备份为 {Path.GetFileName(backup)}。\n请重启 BallTracker 使新参数生效。");
     }

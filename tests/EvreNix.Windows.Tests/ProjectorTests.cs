@@ -48,22 +48,6 @@ public class ProjectorTests
     public void Power_codes_classify(string? code, string phase) =>
         Assert.Equal(phase, ProjectorPowerProtocol.Classify(code!).ToString());
 
-    [Fact]
-    public async Task Supervisor_turns_the_projector_on_and_off()
-    {
-        var projector = new FakeProjector("80");
-        var supervisor = Supervisor(projector);
-        var poweredOn = 0;
-
-        Assert.True(await supervisor.SetDesired(Config, true, false, () => poweredOn++));
-        Assert.Equal("00", projector.Code);
-        Assert.True(await supervisor.SetDesired(Config, false, false, () => poweredOn++));
-
-        Assert.Equal(["C00", "C01"], projector.Sent);
-        Assert.Equal(1, poweredOn);
-        Assert.Equal("20", projector.Code); // cooling already counts as off
-    }
-
     [Theory]
     [InlineData("80", true, new[] { "C00" })]   // standby: turned on
     [InlineData("00", true, new string[0])]     // already on

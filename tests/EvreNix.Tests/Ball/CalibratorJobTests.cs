@@ -143,6 +143,11 @@ public class CalibratorJobTests
         Assert.Empty(session.PendingChanges);
         Assert.True(session.PendingRestart);
         Assert.Equal(30, session.Running.PitchDeg);
+
+        Assert.True((await session.SaveAsync()).Ok);              // saved again within the second: the first backup stays
+        var backups = Directory.GetFiles(dir.Path, "*.bak").Select(f => File.ReadAllText(f)).ToList();
+        Assert.Equal(2, backups.Count);
+        Assert.Contains(BallDir.Config, backups);
     }
 
     [Fact]

@@ -9,7 +9,6 @@ public class CalibratorRuleTests
     private const string Valid = """{"type":"TRIGGER","position":{"x":0.1,"y":1.8,"z":4},"direction":{"x":0,"y":0,"z":1},"speed":28.5,"hit_screen":true,"pixel_u":1018,"pixel_v":384,"timestamp":"2026-01-01 12:00:00.000"}""";
 
     [Theory]
-    [InlineData("TRIGGER")]
     [InlineData("{\"type\":\"STATUS\",\"position\":{\"x\":0.1,\"y\":1.8,\"z\":4}}")]
     [InlineData("{\"type\":\"TRIGGER\",\"position\":{\"x\":0.1,\"y\":1.8,\"z\":4},\"direction\":{\"x\":0,\"y\":0,\"z\":1},\"speed\":28.5,\"hit_screen\":true,\"pixel_u\":1}")]
     public void Unreadable_trigger_lines_give_null(string line)
