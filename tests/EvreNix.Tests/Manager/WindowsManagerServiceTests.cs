@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Text.Json.Nodes;
 using EvreNix.Core.Models;
 using EvreNix.Core.Workspace;
@@ -244,13 +243,8 @@ public sealed class WindowsManagerServiceTests(ManagerFixture f) : IClassFixture
     {
         var workspace = new TalrafenWorkspace(Path.Combine(f.NewDirectory(), "Talrafen Ai"), ProtectedSource);
         workspace.Initialize();
-        var directory = workspace.PathFor("BallTracker", "releases", "1.6.0");
-        ZipFile.ExtractToDirectory(Package, directory);
-        var manifest = JsonNode.Parse(File.ReadAllText(Path.Combine(directory, "module.manifest.json")))!;
-        manifest["startupReport"] = true;
-        File.WriteAllText(Path.Combine(directory, "module.manifest.json"), manifest.ToJsonString());
+        var release = Windows.WindowsKit.Release(workspace, "balltracker", startupReport: true);
         new ConfigurationStore(workspace).Save("balltracker", StrictJson.Object("""{"camera":{"index":2}}"""), 0, 1);
-        var release = ManagedRelease.Load(directory, "balltracker");
         var m = f.Manager(talrafenRoot: workspace.Root);
         release.Activate(workspace, path => m.SetExecutable("App_1", path));
         Assert.Contains("EvreNix.TestApp.exe", File.ReadAllText(workspace.ConfigPath("evrenix")));
@@ -261,7 +255,7 @@ public sealed class WindowsManagerServiceTests(ManagerFixture f) : IClassFixture
             id => m.GetState().Modules.Single(x => x.Id == TalrafenWorkspace.Module(id).LegacyId).Pid, CancellationToken.None, TimeSpan.FromSeconds(10));
         var context = JsonNode.Parse(File.ReadAllText(workspace.PathFor("data", "BallTracker", "fixture-context.json")))!;
         Assert.Equal(2, context["CameraIndex"]!.GetValue<int>());
-        Assert.Equal("1.6.0", Module(m, "App_1").Version);
+        Assert.Equal("2.0.0", Module(m, "App_1").Version);
         m.SetExecutable("App_1", f.Exe("tracker"));
         Assert.Equal("—", Module(m, "App_1").Version);
     }

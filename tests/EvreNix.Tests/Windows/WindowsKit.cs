@@ -31,7 +31,7 @@ public abstract class WindowsKit : IDisposable
     /// Installs a release whose entry point is the stand-in module, from the contract package its build
     /// places (stubs/EvreNix.TestApp), with this release's manifest, defaults and schema.
     /// </summary>
-    protected static ManagedRelease Release(TalrafenWorkspace workspace, string moduleId, string? adapter = null, JsonObject? defaults = null,
+    protected internal static ManagedRelease Release(TalrafenWorkspace workspace, string moduleId, string? adapter = null, JsonObject? defaults = null,
         int lifecycle = 1, bool startupReport = false, string? variant = null, string version = "2.0.0", string mainFile = "config.json")
     {
         var module = TalrafenWorkspace.Module(moduleId);
