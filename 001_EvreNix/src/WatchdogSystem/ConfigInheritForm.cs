@@ -197,7 +197,7 @@ public class ConfigInheritForm : ThemedForm
             if (oldJson == null)
             {
                 UiText.Show("File is not a JSON object.", "Parse Error",
-                    MessageBoxButtons.OK, MessageBoxIcon.None);
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 

@@ -97,7 +97,8 @@ public static class ManagedStartupVerifier
             }
             // The timeout is checked after a full pass, so reports already present are still
             // accepted even when the limit has just passed.
-            if (timer.Elapsed > (timeout ?? TimeSpan.FromSeconds(45)))
+            // Once no report is pending, the limit no longer applies.
+            if (pending.Count > 0 && timer.Elapsed > (timeout ?? TimeSpan.FromSeconds(45)))
             {
                 throw new TimeoutException("等待新版本加载外置配置超时；未将迁移标记为启动成功。");
             }

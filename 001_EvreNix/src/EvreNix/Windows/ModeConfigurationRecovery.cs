@@ -79,35 +79,41 @@ public static class ModeConfigurationRecovery
         // recovery fails.
         var temp = workspace.PathFor("staging", "mode-recovery-" + Guid.NewGuid().ToString("N") + ".json");
         File.Copy(source, temp);
-        var info = new ProcessStartInfo(release.EntryPoint)
+        // The private copy is removed whatever the outcome, so repeated recoveries leave no
+        // copies behind in staging.
+        try
         {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WorkingDirectory = release.Directory,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        };
-        foreach (var value in new[] { "--ota-recover-modes", "--talrafen-root", workspace.Root, "--module-id", "ballmachine", "--migration-source", temp })
-        {
-            info.ArgumentList.Add(value);
+            var info = new ProcessStartInfo(release.EntryPoint)
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                WorkingDirectory = release.Directory,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            foreach (var value in new[] { "--ota-recover-modes", "--talrafen-root", workspace.Root, "--module-id", "ballmachine", "--migration-source", temp })
+            {
+                info.ArgumentList.Add(value);
+            }
+            info.Environment["TALRAFEN_AI_ROOT"] = workspace.Root;
+            using var process = Process.Start(info) ?? throw new IOException("无法启动模式恢复");
+            // Both streams are read at once so a full pipe buffer cannot block the child and turn into
+            // a timeout.
+            var stdout = process.StandardOutput.ReadToEndAsync();
+            var stderr = process.StandardError.ReadToEndAsync();
+            if (!process.WaitForExit(30000))
+            {
+                process.Kill(true);
+                throw new TimeoutException("模式恢复超时");
+            }
+            stdout.GetAwaiter().GetResult();
+            var error = stderr.GetAwaiter().GetResult();
+            if (process.ExitCode != 0)
+            {
+                throw new InvalidDataException(error);
+            }
         }
-        info.Environment["TALRAFEN_AI_ROOT"] = workspace.Root;
-        using var process = Process.Start(info) ?? throw new IOException("无法启动模式恢复");
-        // Both streams are read at once so a full pipe buffer cannot block the child and turn into
-        // a timeout.
-        var stdout = process.StandardOutput.ReadToEndAsync();
-        var stderr = process.StandardError.ReadToEndAsync();
-        if (!process.WaitForExit(30000))
-        {
-            process.Kill(true);
-            throw new TimeoutException("模式恢复超时");
-        }
-        stdout.GetAwaiter().GetResult();
-        var error = stderr.GetAwaiter().GetResult();
-        if (process.ExitCode != 0)
-        {
-            throw new InvalidDataException(error);
-        }
+        finally { File.Delete(temp); }
     }
 
     internal static string Hash(string p) => !File.Exists(p) ? "missing" : MigrationTransaction.Hash(p);

@@ -81,7 +81,7 @@ public sealed class PcPairingAgent : IDisposable
         }
         catch (Exception error) when (
             error is IOException or UnauthorizedAccessException or CryptographicException
-            or JsonException or InvalidOperationException) { _loadFailed = true; }
+            or JsonException or InvalidOperationException or InvalidDataException) { _loadFailed = true; }
     }
 
     /// <summary>
@@ -330,6 +330,10 @@ public sealed class PcPairingAgent : IDisposable
             }
             catch (OperationCanceledException) { }
         }
+        // A shutting_down report still in flight or queued when the loop ends counts as not sent,
+        // so no caller waits on it for ever.
+        pending.Attempt?.TrySetResult(false);
+        while (signals.TryRead(out var queued)) queued.Attempt?.TrySetResult(false);
     }
 
     private async Task<HttpResponseMessage> SendAsync(
