@@ -194,7 +194,8 @@ public sealed class ConfigurationStore(TalrafenWorkspace workspace)
         // The config is skipped when it already holds the new text, which makes a replay after a
         // crash idempotent. The metadata is always rewritten, and the journal is deleted last, so
         // an interrupted run is replayed on the next lock.
-        if (currentHash != Hash(text)) TalrafenWorkspace.AtomicWrite(cPath, text, true);
+        // Its bytes are compared, so a byte-order mark before the same text is still rewritten.
+        if (PathHash(cPath) != Hash(text)) TalrafenWorkspace.AtomicWrite(cPath, text, true);
         TalrafenWorkspace.AtomicWrite(_workspace.MetaPath(id), metadata.ToJsonString(Pretty), true);
         File.Delete(path);
     }
@@ -393,7 +394,7 @@ public sealed class ConfigurationStore(TalrafenWorkspace workspace)
                 ConfigSnapshot? accepted = null;
                 try { LegacyInstallDetector.CheckPath(config); LegacyInstallDetector.CheckPath(meta);
                     var text = File.ReadAllText(config); var content = StrictJson.Object(text); var m = StrictJson.Object(File.ReadAllText(meta));
-                    var ver = m["schemaVersion"]!.GetValue<int>(); var rev = m["revision"]!.GetValue<long>();
+                    var ver = m["schemaVersion"]?.GetValue<int>() ?? throw new InvalidDataException(); var rev = m["revision"]?.GetValue<long>() ?? throw new InvalidDataException();
                     if (m["moduleId"]?.ToString() != TalrafenWorkspace.Module(id).Id || m["configSha256"]?.ToString() != Hash(text)
                         || ver > maxVersion || rev <= 0) continue;
                     // AddMissing fills defaults into the backup content before validation, so

@@ -114,7 +114,7 @@ public static class LegacyInstallDetector
         // points, so a link anywhere on the path is refused.
         if ((File.Exists(full) || Directory.Exists(full)) && File.GetAttributes(full).HasFlag(FileAttributes.ReparsePoint))
             throw new IOException("迁移路径不能是链接。");
-        for (DirectoryInfo? d = new(Path.GetDirectoryName(full)!); d != null; d = d.Parent)
+        for (DirectoryInfo? d = Path.GetDirectoryName(full) is { } parent ? new(parent) : null; d != null; d = d.Parent)
             if (d.Exists && d.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new IOException("迁移路径不能经过目录联接。");
     }
 }

@@ -36,6 +36,13 @@ public class ConfigurationStoreTests : TempTest
         Assert.Equal(1, _store.Read(Id)!.Revision);
         Assert.StartsWith("{\n", File.ReadAllText(_ws.ConfigPath(Id)).ReplaceLineEndings("\n"));
         Assert.Equal(1, _store.Read(Id)!.Revision);
+        // A byte-order mark alone before the canonical text is dropped once; later reads back up nothing.
+        File.WriteAllText(_ws.ConfigPath(Id), "\uFEFF" + File.ReadAllText(_ws.ConfigPath(Id)));
+        _store.Read(Id);
+        var backups = Directory.GetDirectories(_ws.PathFor("backups", "config")).Length;
+        _store.Read(Id);
+        Assert.Equal(backups, Directory.GetDirectories(_ws.PathFor("backups", "config")).Length);
+        Assert.NotEqual(0xEF, File.ReadAllBytes(_ws.ConfigPath(Id))[0]);
     }
 
     [Fact]
@@ -112,5 +119,9 @@ public class ConfigurationStoreTests : TempTest
         File.WriteAllText(backups.Single(b => b.Snapshot.Revision == 1).Path, """{"Port":"edited"}""");
         Assert.Equal(new long[] { 2 }, _store.ValidBackups(Id, Schema, 1).Select(b => b.Snapshot.Revision));
         Assert.Empty(_store.ValidBackups(Id, Schema, 0));
+        // Metadata without a schema version is skipped, not fatal to the scan.
+        var meta = Path.ChangeExtension(backups.Single(b => b.Snapshot.Revision == 2).Path, ".meta.json");
+        File.WriteAllText(meta, TestJson.Set(StrictJson.Object(File.ReadAllText(meta)), "schemaVersion", null).ToJsonString());
+        Assert.Empty(_store.ValidBackups(Id, Schema, 1));
     }
 }
