@@ -8,7 +8,20 @@ public sealed class FrameNavigationService(IServiceProvider services) : INavigat
 {
     private Frame? _frame;
 
-    public void Attach(Frame frame) => _frame = frame;
+    public void Attach(Frame frame)
+    {
+        _frame = frame;
+        // Back entries are cleared after every navigation so the frame holds only the current page
+        // and pages left earlier are not kept alive by the journal. Navigation completes
+        // asynchronously, so this runs once the departed page has been journaled.
+        _frame.Navigated += (_, _) =>
+        {
+            while (_frame.CanGoBack)
+            {
+                _frame.RemoveBackEntry();
+            }
+        };
+    }
 
     /// <summary>
     /// Each key resolves a page from the container, so whether the same instance is reused depends
@@ -31,12 +44,6 @@ public sealed class FrameNavigationService(IServiceProvider services) : INavigat
             "Settings" => services.GetRequiredService<SettingsPage>(),
             _ => throw new ArgumentOutOfRangeException(nameof(pageKey), pageKey, "Unknown page")
         };
-        // Back entries are cleared after every navigation so the frame holds only the current page
-        // and pages left earlier are not kept alive by the journal.
         _frame.Navigate(page);
-        while (_frame.CanGoBack)
-        {
-            _frame.RemoveBackEntry();
-        }
     }
 }

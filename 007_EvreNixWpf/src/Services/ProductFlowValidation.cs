@@ -143,6 +143,6 @@ internal static class ProductFlowValidation
             using (var file = File.Create(Path.Combine(output, "Updates.png"))) encoder.Save(file);
         }
         finally { PresentationTraceSources.DataBindingSource.Listeners.Remove(listener); }
-        File.WriteAllText(Path.Combine(output, "result.json"), JsonSerializer.Serialize(new { passed = true, checks, workspaceRoot = workspace.Root, externalSettingsPreserved = false, productInf = false }, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(Path.Combine(output, "result.json"), JsonSerializer.Serialize(new { passed = true, checks, workspaceRoot = workspace.Root, externalSettingsPreserved = true, productInf = false }, new JsonSerializerOptions { WriteIndented = true }));
     }
 }

@@ -100,9 +100,11 @@ internal static class WorkspaceValidation
                 ((System.Windows.Controls.Button)editor.FindName("SaveButton")).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)));
             editor.ShowDialog();
             Require(store.Read("balltracker")!.Content["camera"]!["index"]!.GetValue<int>() == 3, "WPF editor failed to save");
+            // The first run's probe is removed, so only a probe the restarted fixture writes is read.
+            File.Delete(probePath);
             await vm.StartCommand.ExecuteAsync(null);
             Require(!vm.IsError, vm.StatusMessage);
-            await Until(() => vm.State.Modules.All(m => m.Pid is not null && m.Status.Contains("Running")), TimeSpan.FromSeconds(25));
+            await Until(() => vm.State.Modules.All(m => m.Pid is not null && m.Status.Contains("Running")) && File.Exists(probePath), TimeSpan.FromSeconds(25));
             {
                 var probe = StrictJson.Object(File.ReadAllText(probePath));
                 Require(probe["CameraIndex"]!.GetValue<int>() == 3, "Restart did not apply changed setting");

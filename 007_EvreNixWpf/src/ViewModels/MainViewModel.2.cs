@@ -200,10 +200,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
         : Run(() => _manager.StartModuleAsync(module.Id), "ModuleProcessStarted");
 
     [RelayCommand(CanExecute = nameof(Editable))]
-    private Task BrowseExecutableAsync(string id) => Run(() =>
-    {
-        if (_dialogs.PickExecutable() is string path) _manager.SetExecutable(id, path);
-    }, "模块路径已更新。");
+    private Task BrowseExecutableAsync(string id) =>
+        // A cancelled picker leaves the path and the status as they were.
+        _dialogs.PickExecutable() is string path ? Run(() => _manager.SetExecutable(id, path), "模块路径已更新。") : Task.CompletedTask;
 
     [RelayCommand(CanExecute = nameof(Editable))]
     private Task EditConfigurationAsync(string id) => Run(() =>
@@ -223,9 +222,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private Task SyncParametersAsync() => Run(() => _manager.OpenParameterSync(_dialogs.Owner), "参数同步窗口已关闭。");
 
     [RelayCommand(CanExecute = nameof(Editable))]
-    private Task ImportConfigurationAsync() => Run(() =>
+    private Task ImportConfigurationAsync() => _dialogs.PickConfiguration() is not { } path ? Task.CompletedTask : Run(() =>
     {
-        if (_dialogs.PickConfiguration() is not { } path) return;
         _manager.ImportConfiguration(path);
         ReadSettings();
     }, "已导入配置副本。原配置未被修改，未自动启动应用。");
