@@ -41,6 +41,7 @@ public partial class MainWindow : Window
     private bool _updating;
     private bool _dragging;
     private bool _closingConfirmed;
+    private bool _saving;
 
     public MainWindow(CalibrationSession session, int monitorIndex, bool demo)
     {
@@ -315,7 +316,7 @@ public partial class MainWindow : Window
             stats.Append("建议验收标准：四角与中间共 8 球以上，RMS < 3 cm，最大 < 6 cm。");
         StatsText.Text = stats.ToString();
 
-        SaveButton.IsEnabled = pending > 0;
+        SaveButton.IsEnabled = pending > 0 && !_saving;
     }
 
     // ---------- 坐标变换 ----------
@@ -637,7 +638,8 @@ public partial class MainWindow : Window
         if (MessageBox.Show(this, text, "保存校准参数", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
 
         // Disabled while saving so a second click cannot start another save. UpdateTexts
-        // re-enables the button from the pending count.
+        // re-enables the button from the pending count, once _saving is cleared.
+        _saving = true;
         SaveButton.IsEnabled = false;
         try
         {
@@ -649,7 +651,7 @@ public partial class MainWindow : Window
         {
             MessageBox.Show(this, "保存失败：" + ex.Message, "保存校准参数", MessageBoxButton.OK, MessageBoxImage.Error);
         }
-        finally { UpdateTexts(); }
+        finally { _saving = false; UpdateTexts(); }
     }
 
     private void DeleteShot_Click(object sender, RoutedEventArgs e)
