@@ -151,12 +151,12 @@ public sealed class ConfigurationStore(TalrafenWorkspace workspace)
         // Revisions increase by one per real write. A config with no metadata counts as revision
         // 0, so its first write produces revision 1.
         var revision = (current?.Revision ?? 0) + 1;
-        var id2 = Guid.NewGuid().ToString("N");
+        var transactionId = Guid.NewGuid().ToString("N");
         string cPath = _workspace.ConfigPath(id), mPath = _workspace.MetaPath(id);
         var meta = new JsonObject { ["contractVersion"] = 1, ["moduleId"] = TalrafenWorkspace.Module(id).Id,
             ["schemaVersion"] = version, ["revision"] = revision, ["configSha256"] = Hash(text),
-            ["semanticSha256"] = SemanticHash(content), ["transactionId"] = id2 };
-        var backup = _workspace.PathFor("backups", "config", id2, TalrafenWorkspace.Module(id).DirectoryName);
+            ["semanticSha256"] = SemanticHash(content), ["transactionId"] = transactionId };
+        var backup = _workspace.PathFor("backups", "config", transactionId, TalrafenWorkspace.Module(id).DirectoryName);
         Directory.CreateDirectory(backup);
         if (File.Exists(cPath)) File.Copy(cPath, Path.Combine(backup, Path.GetFileName(cPath)));
         if (File.Exists(mPath)) File.Copy(mPath, Path.Combine(backup, Path.GetFileName(mPath)));

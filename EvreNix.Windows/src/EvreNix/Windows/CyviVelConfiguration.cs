@@ -14,7 +14,7 @@ public static class CyviVelConfiguration
     public static ConfigSnapshot Prepare(TalrafenWorkspace workspace, ManagedRelease release, string previousExecutable, string? userDataDirectory = null, bool replaceExisting = false, bool keepExistingConflicts = false)
     {
         var store = new ConfigurationStore(workspace);
-        var current = store.Read("cyvivel");
+        store.Read("cyvivel");
         if (string.IsNullOrEmpty(previousExecutable) || !File.Exists(previousExecutable) ||
             TalrafenWorkspace.Within(previousExecutable, workspace.PathFor("CyviVel", "releases")))
             return store.Merge("cyvivel", release.Defaults, release.Schema, release.SchemaVersion);

@@ -60,18 +60,18 @@ public sealed class LegacyMigrationCoordinator(TalrafenWorkspace workspace)
 		// Snapshot of the live target files. It is compared again under the config locks just
 		// before commit, to catch writes made while the candidate was being prepared.
 		var before = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-		foreach (var id2 in installation.Modules.Select(m => m.ModuleId).Append("evrenix").Distinct())
+		foreach (var moduleId in installation.Modules.Select(m => m.ModuleId).Append("evrenix").Distinct())
 		{
-			var folder = TalrafenWorkspace.Module(id2).DirectoryName;
-			new ConfigurationStore(_workspace).Read(id2);
+			var folder = TalrafenWorkspace.Module(moduleId).DirectoryName;
+			new ConfigurationStore(_workspace).Read(moduleId);
 			// The evrenix entry has only a config folder, with no data folder.
-			foreach (var source in EnumerateFiles(_workspace.PathFor("config", folder)).Concat(id2 == "evrenix" ? [] : EnumerateFiles(_workspace.PathFor("data", folder)))) before[source] = MigrationTransaction.Hash(source);
-			if (File.Exists(_workspace.CurrentPath(id2))) before[_workspace.CurrentPath(id2)] = MigrationTransaction.Hash(_workspace.CurrentPath(id2));
-			if (id2 != "evrenix" && File.Exists(FactoryConfigurationOrigin.PathFor(_workspace, id2))) before[FactoryConfigurationOrigin.PathFor(_workspace, id2)] = MigrationTransaction.Hash(FactoryConfigurationOrigin.PathFor(_workspace, id2));
-			if (!included.Contains(id2))
+			foreach (var source in EnumerateFiles(_workspace.PathFor("config", folder)).Concat(moduleId == "evrenix" ? [] : EnumerateFiles(_workspace.PathFor("data", folder)))) before[source] = MigrationTransaction.Hash(source);
+			if (File.Exists(_workspace.CurrentPath(moduleId))) before[_workspace.CurrentPath(moduleId)] = MigrationTransaction.Hash(_workspace.CurrentPath(moduleId));
+			if (moduleId != "evrenix" && File.Exists(FactoryConfigurationOrigin.PathFor(_workspace, moduleId))) before[FactoryConfigurationOrigin.PathFor(_workspace, moduleId)] = MigrationTransaction.Hash(FactoryConfigurationOrigin.PathFor(_workspace, moduleId));
+			if (!included.Contains(moduleId))
 			{
 				CyviVelConfiguration.CopyTree(_workspace.PathFor("config", folder), candidate.PathFor("config", folder));
-				if (id2 != "evrenix") CyviVelConfiguration.CopyTree(_workspace.PathFor("data", folder), candidate.PathFor("data", folder));
+				if (moduleId != "evrenix") CyviVelConfiguration.CopyTree(_workspace.PathFor("data", folder), candidate.PathFor("data", folder));
 			}
 		}
 		var sourceHashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -136,7 +136,7 @@ public sealed class LegacyMigrationCoordinator(TalrafenWorkspace workspace)
 					new ConfigurationStore(candidate).Save(module.ModuleId, migration.Content, current?.Revision ?? 0, release.SchemaVersion, release.Schema);
 					var parameterEvidence = candidate.PathFor("data", TalrafenWorkspace.Module(module.ModuleId).DirectoryName, "parameter-migration.json");
 					Directory.CreateDirectory(Path.GetDirectoryName(parameterEvidence)!);
-					File.WriteAllText(parameterEvidence, new JsonObject { ["applied"] = new JsonArray(migration.Applied.Select(p => (JsonNode?)JsonValue.Create(p)).ToArray()), ["unmapped"] = new JsonArray(migration.Unmapped.Select(p => (JsonNode?)JsonValue.Create(p)).ToArray()) }.ToJsonString());
+					File.WriteAllText(parameterEvidence, new JsonObject { ["applied"] = new JsonArray(migration.Applied.Select(p => JsonValue.Create(p)).ToArray()), ["unmapped"] = new JsonArray(migration.Unmapped.Select(p => JsonValue.Create(p)).ToArray()) }.ToJsonString());
 				}
 				var destination = candidate.PathFor(TalrafenWorkspace.Module(module.ModuleId).DirectoryName, "releases", release.Version);
 				CyviVelConfiguration.CopyTree(release.Directory, destination);
@@ -144,20 +144,20 @@ public sealed class LegacyMigrationCoordinator(TalrafenWorkspace workspace)
 				var discovered = module.ConfigurationOnly ? LegacyMigrationCoordinator.PrepareFolderInput(candidate, module) : module.Executable;
 				if (module.ModuleId == "ballmachine" && !alreadyPrepared)
 				{
-					var modulePath = Path.Combine(Path.GetDirectoryName(discovered)!, "modes.json");
-					var stagedModules = candidate.PathFor("config", "BallMachine", "modes.json");
-					if (File.Exists(modulePath))
+					var modesPath = Path.Combine(Path.GetDirectoryName(discovered)!, "modes.json");
+					var stagedModes = candidate.PathFor("config", "BallMachine", "modes.json");
+					if (File.Exists(modesPath))
 					{
-						var merged = TrainingModeParameters.Merge(File.Exists(stagedModules) ? StrictJson.Object(File.ReadAllText(stagedModules)) : null, StrictJson.Object(File.ReadAllText(modulePath)), replaceExisting, keepExistingConflicts);
+						var merged = TrainingModeParameters.Merge(File.Exists(stagedModes) ? StrictJson.Object(File.ReadAllText(stagedModes)) : null, StrictJson.Object(File.ReadAllText(modesPath)), replaceExisting, keepExistingConflicts);
 						if (!module.ConfigurationOnly)
 						{
 							// For a full installation, the legacy files are first copied into a
 							// staging folder, so the merged modes.json is written there and not
 							// into the legacy installation.
 							discovered = LegacyMigrationCoordinator.PrepareFolderInput(candidate, module with { DiscoveredFiles = LegacyMigrationCoordinator.SourceFiles(module).ToArray() });
-							modulePath = Path.Combine(Path.GetDirectoryName(discovered)!, "modes.json");
+							modesPath = Path.Combine(Path.GetDirectoryName(discovered)!, "modes.json");
 						}
-						File.WriteAllText(modulePath, merged.ToJsonString());
+						File.WriteAllText(modesPath, merged.ToJsonString());
 					}
 				}
 				ModuleConfigurationAdapters.Prepare(candidate, staged, alreadyPrepared ? null : discovered);
@@ -184,7 +184,7 @@ public sealed class LegacyMigrationCoordinator(TalrafenWorkspace workspace)
 			managerParameters = migration.Content;
 			var parameterEvidence = candidate.PathFor("data", "EvreNix", "parameter-migration-" + id + ".json");
 			Directory.CreateDirectory(Path.GetDirectoryName(parameterEvidence)!);
-			File.WriteAllText(parameterEvidence, new JsonObject { ["applied"] = new JsonArray(migration.Applied.Select(p => (JsonNode?)JsonValue.Create(p)).ToArray()), ["unmapped"] = new JsonArray(migration.Unmapped.Select(p => (JsonNode?)JsonValue.Create(p)).ToArray()) }.ToJsonString());
+			File.WriteAllText(parameterEvidence, new JsonObject { ["applied"] = new JsonArray(migration.Applied.Select(p => JsonValue.Create(p)).ToArray()), ["unmapped"] = new JsonArray(migration.Unmapped.Select(p => JsonValue.Create(p)).ToArray()) }.ToJsonString());
 		}
 		ConfigurationStore.AddMissing(managerParameters, ConfigurationStore.ManagerDefaults());
 		var apps = managerParameters["Apps"] as JsonArray ?? [];

@@ -6,12 +6,13 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
 using System.Windows.Forms;
+using EvreNix.Core.Workspace;
 
 namespace EvreNix.Windows;
 
 /// <summary>
 /// Owns the stored pairing credentials and the background loop that reports power state. Changes to
-/// the credentials run one at a time behind _configuration.
+/// the credentials run one at a time behind _changeLock.
 /// </summary>
 public sealed class PcPairingAgent : IDisposable
 {
@@ -24,7 +25,7 @@ public sealed class PcPairingAgent : IDisposable
     private readonly HttpClient _cloud;
     private readonly HttpClient _hotspot;
     private readonly CancellationTokenSource _lifetime = new();
-    private readonly SemaphoreSlim _configuration = new(1);
+    private readonly SemaphoreSlim _changeLock = new(1);
     private Credentials? _credentials;
     private volatile Channel<PowerReport>? _signals;
     private volatile string _reportedStatus = "PcPairWaiting";
@@ -146,7 +147,7 @@ public sealed class PcPairingAgent : IDisposable
             code,
             host_id = pending.HostId,
             host_name = Environment.MachineName,
-            agent_version = "1.14.1",
+            agent_version = ManagedRelease.ManagerVersion,
         }, _lifetime.Token).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
@@ -188,9 +189,9 @@ public sealed class PcPairingAgent : IDisposable
     {
         RequireAvailable();
         // Waiting stops when the agent is disposed, so a queued change never runs after Dispose.
-        await _configuration.WaitAsync(_lifetime.Token).ConfigureAwait(false);
+        await _changeLock.WaitAsync(_lifetime.Token).ConfigureAwait(false);
         try { await action().ConfigureAwait(false); }
-        finally { _configuration.Release(); }
+        finally { _changeLock.Release(); }
     }
 
     private void RequireAvailable()
@@ -297,7 +298,7 @@ public sealed class PcPairingAgent : IDisposable
                 using var response = await SendAsync("api/pc/state", credentials, new
                 {
                     state = pending.State,
-                    agent_version = "1.14.1",
+                    agent_version = ManagedRelease.ManagerVersion,
                 }, token).ConfigureAwait(false);
                 _reportedStatus = response.StatusCode switch
                 {
