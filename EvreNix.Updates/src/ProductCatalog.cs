@@ -4,7 +4,7 @@ public sealed record ProductDefinition(string Id,string Name,string[] ReleaseIds
 /// Download projects the package into the shape PackageDownloadService validates. ManagerSupported
 /// compares against the fixed manager version 1.14.1.
 /// </summary>
-public sealed record ProductPackage(string ReleaseId,string ModuleId,string Variant,string Version,string PackageUrl,string Sha256,long SizeBytes,string MinimumManagerVersion,string ReleaseNotes,bool LegacyCommon=false){public CatalogRelease Download=>new(ModuleId,Version,PackageUrl,Sha256,SizeBytes){Variant=Variant,LegacyCommon=LegacyCommon};public bool ManagerSupported=>System.Version.Parse(MinimumManagerVersion)<=System.Version.Parse("1.14.1");}
+public sealed record ProductPackage(string ReleaseId,string ModuleId,string Variant,string Version,string PackageUrl,string Sha256,long SizeBytes,string MinimumManagerVersion,string ReleaseNotes,bool LegacyCommon=false){public CatalogRelease Download=>new(ModuleId,Version,PackageUrl,Sha256,SizeBytes){Variant=Variant,LegacyCommon=LegacyCommon};public bool ManagerSupported=>System.Version.Parse(MinimumManagerVersion)<=System.Version.Parse(ManagedRelease.ManagerVersion);}
 public sealed record ProductCatalog(int CatalogVersion,DateTimeOffset PublishedUtc,ProductDefinition[] Products,ProductPackage[] Packages){
 /// <summary>
 /// Picks the highest ReleaseVersion. This returns null when nothing is eligible.

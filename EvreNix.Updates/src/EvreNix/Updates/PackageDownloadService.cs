@@ -14,11 +14,11 @@ public sealed class PackageDownloadService(HttpClient client,TalrafenWorkspace? 
     /// bytes; the 30-minute timeout covers multi-gigabyte packages.
     /// </summary>
     public static HttpClient CreateClient()=>new(new HttpClientHandler{AllowAutoRedirect=false,AutomaticDecompression=DecompressionMethods.None}){Timeout=TimeSpan.FromMinutes(30)};
-    public static Uri Https(string value){if(!Uri.TryCreate(value,UriKind.Absolute,out var uri)||uri.Scheme!="https"||uri.UserInfo.Length>0||uri.Fragment.Length>0)throw new InvalidDataException("下载来源必须为没有用户名、密码和片段的 HTTPS 地址。");return uri;}
+    public static Uri RequireHttps(string value){if(!Uri.TryCreate(value,UriKind.Absolute,out var uri)||uri.Scheme!="https"||uri.UserInfo.Length>0||uri.Fragment.Length>0)throw new InvalidDataException("下载来源必须为没有用户名、密码和片段的 HTTPS 地址。");return uri;}
     public const long MaximumPackageBytes=8L<<30;
     public async Task<IReadOnlyList<CatalogRelease>> GetCatalogAsync(string address,CancellationToken token=default)
     {
-        using var request=new HttpRequestMessage(HttpMethod.Get,Https(address));using var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,token);CheckResponse(response);
+        using var request=new HttpRequestMessage(HttpMethod.Get,RequireHttps(address));using var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,token);CheckResponse(response);
         // The catalog is read into memory with a 1 MiB cap.
         using var content=await response.Content.ReadAsStreamAsync(token);using var data=new MemoryStream();await CopyBounded(content,data,1_048_576,null,null,token);
         var node=StrictJson.Object(System.Text.Encoding.UTF8.GetString(data.ToArray()));var catalog=node.Deserialize<ReleaseCatalog>(new JsonSerializerOptions{PropertyNameCaseInsensitive=true}) ?? throw new InvalidDataException("发布清单为空。");
@@ -37,7 +37,7 @@ public sealed class PackageDownloadService(HttpClient client,TalrafenWorkspace? 
         string partial=workspace.PathFor("packages",".download-"+Guid.NewGuid().ToString("N")+".partial");
         try
         {
-            using var request=new HttpRequestMessage(HttpMethod.Get,Https(release.PackageUrl));using var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,token);CheckResponse(response);
+            using var request=new HttpRequestMessage(HttpMethod.Get,RequireHttps(release.PackageUrl));using var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,token);CheckResponse(response);
             // A declared Content-Length is only an early check; the length actually copied is
             // compared next.
             if(response.Content.Headers.ContentLength is {} length&&length!=release.SizeBytes)throw new InvalidDataException("服务器包大小与发布清单不符。");
@@ -57,7 +57,7 @@ public sealed class PackageDownloadService(HttpClient client,TalrafenWorkspace? 
         }
         finally{if(File.Exists(partial))File.Delete(partial);}
     }
-    public static void Validate(CatalogRelease release){if(release.ModuleId=="evrenix")throw new InvalidDataException("管理器自升级需要独立更新器，此入口仅下载三个受管 App。");if(TalrafenWorkspace.Module(release.ModuleId).Id!=release.ModuleId)throw new InvalidDataException("下载清单必须使用规范 moduleId。");Https(release.PackageUrl);if(string.IsNullOrWhiteSpace(release.Version)||release.Version.Length>80||release.Sha256 is null||!System.Text.RegularExpressions.Regex.IsMatch(release.Sha256,"^[0-9a-fA-F]{64}$")||release.SizeBytes<=0||release.SizeBytes>MaximumPackageBytes)throw new InvalidDataException("包版本、SHA-256 或大小无效。");}
+    public static void Validate(CatalogRelease release){if(release.ModuleId=="evrenix")throw new InvalidDataException("管理器自升级需要独立更新器，此入口仅下载三个受管 App。");if(TalrafenWorkspace.Module(release.ModuleId).Id!=release.ModuleId)throw new InvalidDataException("下载清单必须使用规范 moduleId。");RequireHttps(release.PackageUrl);if(string.IsNullOrWhiteSpace(release.Version)||release.Version.Length>80||release.Sha256 is null||!System.Text.RegularExpressions.Regex.IsMatch(release.Sha256,"^[0-9a-fA-F]{64}$")||release.SizeBytes<=0||release.SizeBytes>MaximumPackageBytes)throw new InvalidDataException("包版本、SHA-256 或大小无效。");}
     private static void CheckResponse(HttpResponseMessage response)
     {
         // The handler does not follow redirects, so any 3xx is turned into an explicit error
