@@ -34,9 +34,9 @@ public static class CyviVelEditions
         if (File.Exists(manifest))
         {
             LegacyInstallDetector.CheckPath(manifest);
-            var object_ = StrictJson.Object(File.ReadAllText(manifest));
-            if (object_["moduleId"]?.ToString() != "cyvivel") throw new InvalidDataException("Source is not a CyviVel release.");
-            return Get(object_["variant"]?.ToString()!).Variant;
+            var manifestObject = StrictJson.Object(File.ReadAllText(manifest));
+            if (manifestObject["moduleId"]?.ToString() != "cyvivel") throw new InvalidDataException("Source is not a CyviVel release.");
+            return Get(manifestObject["variant"]?.ToString()!).Variant;
         }
         // With no manifest, the product name is matched case-insensitively. An unrecognized name
         // yields null rather than an error.

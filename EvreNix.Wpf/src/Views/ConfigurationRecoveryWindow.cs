@@ -105,10 +105,10 @@ public sealed class ConfigurationRecoveryWindow : Window
                     {
                         // Rebuilding defaults is refused for training modes so they are never
                         // wiped by the ordinary parameter reset.
-                        if (action == ConfigurationRecovery.RebuildDefaults) throw new InvalidOperationException("训练模式不会通过普通参数重建而清空。请恢复备份或选择旧模式 JSON。");
+                        if (action == ConfigurationRecovery.Defaults) throw new InvalidOperationException("训练模式不会通过普通参数重建而清空。请恢复备份或选择旧模式 JSON。");
                         // The bool selects restoring the latest backup; any other action recovers
                         // without it.
-                        EvreNix.Windows.ModeConfigurationRecovery.Recover(workspace, release!, action == ConfigurationRecovery.RestoreLatestBackup, configurationHash, metadataHash);
+                        EvreNix.Windows.ModeConfigurationRecovery.Recover(workspace, release!, action == ConfigurationRecovery.RestoreBackup, configurationHash, metadataHash);
                         DialogResult = true;
                         return;
                     }
@@ -123,9 +123,9 @@ public sealed class ConfigurationRecoveryWindow : Window
                 catch (Exception ex) { status.Text = Localization.LanguageService.Current.Translate(ex.Message); }
             };
         }
-        Button(Localization.LanguageService.Current.Translate("采用当前配置并同步元数据"), ConfigurationRecovery.AdoptCurrentAndSyncMetadata);
-        Button(Localization.LanguageService.Current.Translate("恢复已校验的最新备份"), ConfigurationRecovery.RestoreLatestBackup);
-        Button(Localization.LanguageService.Current.Translate("重建普通默认参数（保留 data）"), ConfigurationRecovery.RebuildDefaults);
+        Button(Localization.LanguageService.Current.Translate("采用当前配置并同步元数据"), ConfigurationRecovery.KeepCurrent);
+        Button(Localization.LanguageService.Current.Translate("恢复已校验的最新备份"), ConfigurationRecovery.RestoreBackup);
+        Button(Localization.LanguageService.Current.Translate("重建普通默认参数（保留 data）"), ConfigurationRecovery.Defaults);
         var legacy = new Button { Content = Localization.LanguageService.Current.Translate("选择旧模式 JSON 恢复"), Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 8, 0, 8) };
         root.Children.Add(legacy); Services.DialogAppearance.Apply(legacy); legacy.Click += (_, _) =>
         {

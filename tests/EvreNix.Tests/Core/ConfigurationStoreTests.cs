@@ -79,9 +79,9 @@ public class ConfigurationStoreTests : TempTest
     }
 
     [Theory]
-    [InlineData(ConfigurationRecovery.AdoptCurrentAndSyncMetadata, """{"Port":"COM9"}""")]
-    [InlineData(ConfigurationRecovery.RebuildDefaults, Release.Defaults)]
-    [InlineData(ConfigurationRecovery.RestoreLatestBackup, """{"Port":"COM3"}""")]
+    [InlineData(ConfigurationRecovery.KeepCurrent, """{"Port":"COM9"}""")]
+    [InlineData(ConfigurationRecovery.Defaults, Release.Defaults)]
+    [InlineData(ConfigurationRecovery.RestoreBackup, """{"Port":"COM3"}""")]
     public void Configuration_is_recovered(ConfigurationRecovery action, string expected)
     {
         Save("""{"Port":"COM3"}""", 0);
