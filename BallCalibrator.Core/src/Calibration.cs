@@ -133,13 +133,13 @@ public static class Calibration
                 if (newCost < cost)
                 {
                     // Step size is measured in parameter scales, the same units as the prior.
-                    double stepInPx = dx.Select((v, i) => System.Math.Abs(v) / scales[i]).Max();
+                    double stepInScales = dx.Select((v, i) => System.Math.Abs(v) / scales[i]).Max();
                     x = xNew;
                     double oldCost = cost;
                     r = rNew!; cost = newCost; damping = System.Math.Max(damping / 10, 1e-9); accepted = true;
                     // Converging counts the accepted step as an iteration before the outer loop
                     // breaks.
-                    if (stepInPx < 1e-4 || oldCost - cost < 1e-10 * System.Math.Max(1, oldCost)) { iterations++; converged = true; }
+                    if (stepInScales < 1e-4 || oldCost - cost < 1e-10 * System.Math.Max(1, oldCost)) { iterations++; converged = true; }
                 }
                 else damping *= 10;
             }

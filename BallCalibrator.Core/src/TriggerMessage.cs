@@ -21,8 +21,8 @@ public sealed record TriggerMessage(Vec3 Position, Vec3 Direction, double Speed,
         try
         {
             if (JsonNode.Parse(line) is not JsonObject o || o["type"]?.GetValue<string>() != "TRIGGER") return null;
-            static Vec3 V(JsonNode? n) => new(n!["x"]!.GetValue<double>(), n["y"]!.GetValue<double>(), n["z"]!.GetValue<double>());
-            return new TriggerMessage(V(o["position"]), V(o["direction"]), o["speed"]!.GetValue<double>(),
+            static Vec3 ReadVec3(JsonNode? n) => new(n!["x"]!.GetValue<double>(), n["y"]!.GetValue<double>(), n["z"]!.GetValue<double>());
+            return new TriggerMessage(ReadVec3(o["position"]), ReadVec3(o["direction"]), o["speed"]!.GetValue<double>(),
                 o["hit_screen"]!.GetValue<bool>(), o["pixel_u"]!.GetValue<int>(), o["pixel_v"]!.GetValue<int>(),
                 o["timestamp"]?.ToString() ?? "");
         }
