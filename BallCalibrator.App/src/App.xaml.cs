@@ -106,11 +106,11 @@ namespace BallCalibrator.App
             // still produced.
             var hit = Reprojection.HitOnScreen(claimed, running, center, vel) ?? center;
             var (u, v) = ScreenMapping.FieldToTrackerPixel(running, hit.X, hit.Y);
-            var vDir = Reprojection.Transform(claimed, running, center, vel).Item2;
+            var runningVelocity = Reprojection.Transform(claimed, running, center, vel).Item2;
             var msg = new TriggerMessage(
                 Position: new Vec3(System.Math.Round(hit.X, 3), System.Math.Round(hit.Y, 3), System.Math.Round(hit.Z, 3)),
-                Direction: vDir * (1 / vDir.Length),
-                Speed: System.Math.Round(vDir.Length, 3),
+                Direction: runningVelocity * (1 / runningVelocity.Length),
+                Speed: System.Math.Round(runningVelocity.Length, 3),
                 HitScreen: ScreenMapping.WithinScreen(running, hit.X, hit.Y),
                 PixelU: u, PixelV: v,
                 Timestamp: System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));

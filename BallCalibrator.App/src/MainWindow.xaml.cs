@@ -246,7 +246,7 @@ public partial class MainWindow : Window
         // Width over WidthPx gives metres per pixel, and the × 100 below turns the error into
         // centimetres. For example, 3.2 / 1920 ≈ 0.00167 m per px, so a 12 px miss shows as 2.0
         // cm.
-        var cmPerPx = _session.Edited.Width / _session.Edited.WidthPx;
+        var metersPerPx = _session.Edited.Width / _session.Edited.WidthPx;
         var sb = new System.Text.StringBuilder(s.Describe());
         var observed = s.Observed;
         if (observed.HasValue)
@@ -254,9 +254,9 @@ public partial class MainWindow : Window
             var (ox, oy) = observed.Value;
             var runningError = Dist(s.Predict(_session.Running), (ox, oy));
             var editedError = Dist(s.Predict(_session.Edited), (ox, oy));
-            sb.Append(string.Create(CultureInfo.InvariantCulture, $"  误差 {runningError * cmPerPx * 100:0.0} cm"));
+            sb.Append(string.Create(CultureInfo.InvariantCulture, $"  误差 {runningError * metersPerPx * 100:0.0} cm"));
             if (_session.Edited != _session.Running)
-                sb.Append(string.Create(CultureInfo.InvariantCulture, $" → {editedError * cmPerPx * 100:0.0} cm"));
+                sb.Append(string.Create(CultureInfo.InvariantCulture, $" → {editedError * metersPerPx * 100:0.0} cm"));
         }
         if (!s.Trigger.WithinScreen) sb.Append("  (屏外)");
         // A shot whose tracker pixel differs by more than 2 px from the value recomputed from the
@@ -428,9 +428,9 @@ public partial class MainWindow : Window
         if (observed is { } o)
         {
             // 击球点：加号
-            var kk = 12 * s;
-            Line(o - new Vector(kk, 0), o + new Vector(kk, 0), ObservedBrush, 3 * s);
-            Line(o - new Vector(0, kk), o + new Vector(0, kk), ObservedBrush, 3 * s);
+            var arm = 12 * s;
+            Line(o - new Vector(arm, 0), o + new Vector(arm, 0), ObservedBrush, 3 * s);
+            Line(o - new Vector(0, arm), o + new Vector(0, arm), ObservedBrush, 3 * s);
         }
 
         Label(tracker + new Vector(14 * s, -26 * s), "#" + shot.Index, selected ? Brushes.White : LabelBrush, selected ? 16 : 13);
