@@ -26,5 +26,5 @@ public interface IWorkspaceSession
     Task<ManagedRelease> InstallAsync(string id, string zipPath, CatalogRelease? expected, IProgress<double>? progress, CancellationToken token);
     void Merge(ManagedRelease release, string? previousExecutable);
     ConfigSnapshot? Read(string id);
-    void SaveConfigurationGridJson(string id, string json);
+    void SaveConfigurationJson(string id, string json);
 }

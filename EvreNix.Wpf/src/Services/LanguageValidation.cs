@@ -72,7 +72,7 @@ internal static class LanguageValidation
                     }
                     // Screenshots the content rather than the window, since the window itself
                     // includes non-client chrome. Size is truncated to whole pixels.
-                    var visual = (FrameworkElement)((ContentControl)window).Content;
+                    var visual = (FrameworkElement)window.Content;
                     var bitmap = new RenderTargetBitmap((int)visual.ActualWidth, (int)visual.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                     bitmap.Render(visual);
                     var encoder = new PngBitmapEncoder();
@@ -129,7 +129,7 @@ internal static class LanguageValidation
             // Reference equality with the resource, so a locally built copy of the style would
             // fail.
             Require(Descendants<Button>(dialog).All(button => button.Style == dialog.FindResource("ActionButtonStyle")), "Dialog buttons must use the visible action style.");
-            var visual = (FrameworkElement)((ContentControl)dialog).Content;
+            var visual = (FrameworkElement)dialog.Content;
             var bitmap = new RenderTargetBitmap((int)visual.ActualWidth, (int)visual.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
             var drawing = new System.Windows.Media.DrawingVisual();
             using (var context = drawing.RenderOpen())

@@ -22,7 +22,7 @@ namespace EvreNix.Wpf.Services;
 
 internal static class ProductFlowValidation
 {
-    private sealed class Handler(ProductCatalog catalog, Dictionary<string, byte[]> packages) : HttpMessageHandler
+    private sealed class FixtureFeedHandler(ProductCatalog catalog, Dictionary<string, byte[]> packages) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken token = default)
         {
@@ -80,7 +80,7 @@ internal static class ProductFlowValidation
         // two editions differing.
         var catalog = new ProductCatalog(2, DateTimeOffset.UtcNow, [new ProductDefinition("pro", "Pro", records.Select(p => p.ReleaseId).ToArray()), new ProductDefinition("smart", "Smart", records.Where(p => p.Variant == "common").Select(p => p.ReleaseId).ToArray())], records.ToArray());
         catalog.Validate();
-        return new HttpClient(new Handler(catalog, packages));
+        return new HttpClient(new FixtureFeedHandler(catalog, packages));
     }
     internal static async Task RunAsync(Window window, MainViewModel vm, TalrafenWorkspace workspace, string output)
     {

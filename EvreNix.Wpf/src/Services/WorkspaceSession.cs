@@ -113,7 +113,7 @@ public sealed class WorkspaceSession : IWorkspaceSession
     /// save came between; the active release's schema, when there is one, validates it and sets
     /// the schema version of a first save.
     /// </summary>
-    public void SaveConfigurationGridJson(string id, string json)
+    public void SaveConfigurationJson(string id, string json)
     {
         var workspace = Workspace();
         var store = new ConfigurationStore(workspace);

@@ -35,7 +35,7 @@ public class UpdateJobTests
         var zip = await new PackageDownloadService(server.Client(), ws).DownloadAsync(package.Download);
         var release = await new ManagedPackageInstaller(ws).InstallAsync("ballmachine", zip, package.Download);
         var session = WorkspaceSessionTests.Session(tmp, ws.Root);
-        session.SaveConfigurationGridJson("ballmachine", """{"Port":"COM7"}""");
+        session.SaveConfigurationJson("ballmachine", """{"Port":"COM7"}""");
         session.Merge(release, null);   // site values stay, the package's defaults are added
         string? executable = null;
         release.Activate(ws, e => executable = e);

@@ -64,12 +64,12 @@ public class WorkspaceSessionTests
         using var tmp = new TempDir();
         var ws = tmp.Workspace();
         var session = Session(tmp, ws.Root);
-        session.SaveConfigurationGridJson("ballmachine", """{"Port":"COM3"}""");
+        session.SaveConfigurationJson("ballmachine", """{"Port":"COM3"}""");
         Assert.Equal(("COM3", 1L), (session.Read("ballmachine")!.Content["Port"]!.ToString(), session.Read("ballmachine")!.Revision));
         ManagedRelease.Load(Release.WriteDir(ws.PathFor("BallMachine", "releases", "1.2.0")), "ballmachine").Activate(ws, _ => { });
-        Assert.Throws<InvalidDataException>(() => session.SaveConfigurationGridJson("ballmachine", """{"Port":5}"""));
-        Assert.Throws<InvalidDataException>(() => session.SaveConfigurationGridJson("ballmachine", """{"Port":"A","Port":"B"}"""));
-        session.SaveConfigurationGridJson("ballmachine", """{"Port":"COM4"}""");
+        Assert.Throws<InvalidDataException>(() => session.SaveConfigurationJson("ballmachine", """{"Port":5}"""));
+        Assert.Throws<InvalidDataException>(() => session.SaveConfigurationJson("ballmachine", """{"Port":"A","Port":"B"}"""));
+        session.SaveConfigurationJson("ballmachine", """{"Port":"COM4"}""");
         var saved = session.Read("ballmachine")!;
         Assert.Equal(("COM4", 2L, 1), (saved.Content["Port"]!.ToString(), saved.Revision, saved.SchemaVersion));
     }
@@ -84,7 +84,7 @@ public class WorkspaceSessionTests
         store.Save("ballmachine", TestJson.Obj("""{"speed":30}"""), 0, 1);
         session.Read("ballmachine");
         store.Save("ballmachine", TestJson.Obj("""{"speed":90}"""), 1, 1);   // the calibrator's save
-        Assert.Throws<InvalidOperationException>(() => session.SaveConfigurationGridJson("ballmachine", """{"speed":55}"""));
+        Assert.Throws<InvalidOperationException>(() => session.SaveConfigurationJson("ballmachine", """{"speed":55}"""));
         Assert.Equal(("90", 2L), (store.Read("ballmachine")!.Content["speed"]!.ToString(), store.Read("ballmachine")!.Revision));
     }
 

@@ -20,13 +20,12 @@ namespace EvreNix.Wpf.ViewModels;
 
 public partial class MainViewModel : ObservableObject, IDisposable
 {
-    private async Task InstallUpdateAsyncV2(System.Threading.CancellationToken token)
+    private async Task InstallLocalPackageAsync(System.Threading.CancellationToken token)
     {
         await EnsureUpdatePermissionAsync(token);
-        var release = _workspace.Active;
         // With no active workspace, the package is only extracted for the manual flow; the user
         // then picks which executable to run.
-        if (release is null)
+        if (_workspace.Active is null)
         {
             var id = SelectedUpgradeModule.Id;
             _manager.BackupModuleConfiguration(id);

@@ -481,7 +481,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             initial ?? snapshot!.Content.ToJsonString(new JsonSerializerOptions { WriteIndented = true }),
             returned =>
             {
-                _workspace.SaveConfigurationGridJson(id, returned);
+                _workspace.SaveConfigurationJson(id, returned);
             });
     }
     [RelayCommand(CanExecute = nameof(WorkspaceReady))]

@@ -269,7 +269,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand(CanExecute = nameof(CanExtract), IncludeCancelCommand = true)]
     private Task ExtractPackageAsync(CancellationToken token) => Run(async () =>
     {
-        await InstallUpdateAsyncV2(token);
+        await InstallLocalPackageAsync(token);
     }, "本地包已解压到独立版本目录；选择入口 EXE 后点击“切换模块路径”。旧版本保留。");
 
     [RelayCommand(CanExecute = nameof(CanActivate))]
