@@ -182,11 +182,10 @@ public class ConfigEditorForm : ThemedForm
             // ネストオブジェクト → グループボックスの再帰
             if (node is JsonObject nestedObj)
             {
-                int gbTop = y;
                 var gb = new GroupBox
                 {
                     Text = kvp.Key + (isReadOnly ? UiText.Get(" (read-only)") : ""),
-                    Location = new Point(8, gbTop), Width = 596,
+                    Location = new Point(8, y), Width = 596,
                     ForeColor = isReadOnly ? Color.Gray : SystemColors.ControlText
                 };
                 var inner = new Panel { Left = 5, Top = 20, Width = 576 };
